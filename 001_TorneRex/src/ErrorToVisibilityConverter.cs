@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Windows;
+using System.Windows.Data;
+
+namespace TorneRex
+{
+    public class ErrorToVisibilityConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            if(value is Dictionary<string,List<string>> errors)
+            {
+                var name = parameter as string;
+
+                if(name != null)
+                {
+                    if (errors.ContainsKey(name) && errors[name].Count > 0)
+                    {
+                        return string.IsNullOrEmpty(errors[name][0]) ? Visibility.Hidden : Visibility.Visible;
+                    }
+                    else
+                    {
+                        return Visibility.Hidden;
+                    }
+                }
+            }
+            return Visibility.Hidden;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

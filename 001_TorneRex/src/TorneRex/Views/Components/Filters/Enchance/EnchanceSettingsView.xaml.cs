@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace TorneRex
+{
+    public partial class EnchanceSettingsView : UserControl
+    {
+        public EnchanceSettingsView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using System.Windows.Controls;
+
+
+namespace TorneRex
+{
+    public partial class SizeExcludeListView : UserControl
+    {
+        public SizeExcludeListView()
+        {
+            InitializeComponent();
+        }
+    }
+}

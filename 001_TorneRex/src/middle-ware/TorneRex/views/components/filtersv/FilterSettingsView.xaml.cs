@@ -1,0 +1,13 @@
+using ColorPicker;
+using System.Windows.Controls;
+
+namespace TorneRex
+{
+    public partial class FilterSettingsView : UserControl
+    {
+        public FilterSettingsView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,40 @@
+using System.Windows.Controls;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace TorneRex
+{
+	public partial class PhotoResultView : UserControl
+	{
+		private readonly AppEventsMediator _mediator;
+
+		public PhotoResultView()
+		{
+			InitializeComponent();
+
+			_mediator = App.Services.GetRequiredService<AppEventsMediator>();
+
+			originalImage.ImageTransfomed += processedImage.UpdateCurrentViewByMatrix;
+			processedImage.ImageTransfomed += originalImage.UpdateCurrentViewByMatrix;
+
+			_mediator.OnViewSyncChanged += ContiniueFromLastPositions;
+		}
+
+		private void ContiniueFromLastPositions(bool isSynced)
+		{
+			if (isSynced)
+			{
+				originalImage.SaveLocalToGlobal();
+
+				processedImage.SetCurrentLastTranslatePosition(originalImage.GetLastTranslatePosition());
+				processedImage.SetCurrentMatrix(originalImage.GetCurrentTransformMatrix());
+				processedImage.SetCurrentZoomLevel(originalImage.GetCurrentZoomLevel());
+				processedImage.SetCurrentTransform(originalImage.GetCurrentTransform());
+			}
+			else
+			{
+				originalImage.SaveGlobalStateToLocal();
+				processedImage.SaveGlobalStateToLocal();
+			}
+		}
+	}
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace TorneRex
+{
+	public partial class ResourceUsageInfo : UserControl
+	{
+		public ResourceUsageInfo()
+		{
+			InitializeComponent();
+		}
+	}
+}
