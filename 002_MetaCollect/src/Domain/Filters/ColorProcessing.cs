@@ -24,7 +24,7 @@ namespace MetaCollect
             {
                 try
                 {
-                    IMagickImage<ushort> processingImage = new MagickImage(imageForProcessing);
+                    IMagickImage<byte> processingImage = new MagickImage(imageForProcessing);
 
                     if (processingImage == null)
                         return new FilterResult { ErrorReason = ErrorReasons.TempLoadError };
@@ -76,13 +76,13 @@ namespace MetaCollect
         }
         #endregion
         #region color correction
-        private void HueSaturateByHueRanges(BaseColorCorretionChannel redChannelCorrection, BaseColorCorretionChannel greenChannelCorrection, BaseColorCorretionChannel blueChannelCorrection, IMagickImage<ushort> processingImage, IMagickImage<ushort> imageObjectMask)
+        private void HueSaturateByHueRanges(BaseColorCorretionChannel redChannelCorrection, BaseColorCorretionChannel greenChannelCorrection, BaseColorCorretionChannel blueChannelCorrection, IMagickImage<byte> processingImage, IMagickImage<byte> imageObjectMask)
         {
             bool hasHueSaturationChanges = redChannelCorrection.IsHueSaturationChanged
                 || greenChannelCorrection.IsHueSaturationChanged
                 || blueChannelCorrection.IsHueSaturationChanged;
 
-            IMagickImage<ushort>? processedImageForAnalysis = null;
+            IMagickImage<byte>? processedImageForAnalysis = null;
 
             if (hasHueSaturationChanges)
             {
@@ -111,14 +111,14 @@ namespace MetaCollect
                 processedImageForAnalysis.Dispose();
         }
 
-        private IMagickImage<ushort>? BrightnessContrastByChannel(BaseColorCorretionChannel redChannelCorrection, BaseColorCorretionChannel greenChannelCorrection, BaseColorCorretionChannel blueChannelCorrection, IMagickImage<ushort> processingImage, IMagickImage<ushort> imageObjectMask)
+        private IMagickImage<byte>? BrightnessContrastByChannel(BaseColorCorretionChannel redChannelCorrection, BaseColorCorretionChannel greenChannelCorrection, BaseColorCorretionChannel blueChannelCorrection, IMagickImage<byte> processingImage, IMagickImage<byte> imageObjectMask)
         {
             if (!(redChannelCorrection.IsBrightnessContrastChanged
                 || greenChannelCorrection.IsBrightnessContrastChanged
                 || blueChannelCorrection.IsBrightnessContrastChanged))
                 return null;
 
-            IMagickImage<ushort>[] channels = processingImage.Separate().ToArray();
+            IMagickImage<byte>[] channels = processingImage.Separate().ToArray();
 
             if (redChannelCorrection.IsBrightnessContrastChanged)
                 ApplyCorrectionWithMask(channels[0], redChannelCorrection, CorrectionType.brightnessContrast, imageObjectMask);
@@ -136,9 +136,9 @@ namespace MetaCollect
 
             return newImage;
         }
-        private void ApplyHueSpecificCorrection(IMagickImage<ushort> unmodifiedImage, IMagickImage<ushort> processingImage, BaseColorCorretionChannel correction, int startColorHue, int endColorHue, IMagickImage<ushort> imageObjectMask)
+        private void ApplyHueSpecificCorrection(IMagickImage<byte> unmodifiedImage, IMagickImage<byte> processingImage, BaseColorCorretionChannel correction, int startColorHue, int endColorHue, IMagickImage<byte> imageObjectMask)
         {
-            IMagickImage<ushort>? replaceMask = CreateHueRangeMask(unmodifiedImage, startColorHue, endColorHue, imageObjectMask);
+            IMagickImage<byte>? replaceMask = CreateHueRangeMask(unmodifiedImage, startColorHue, endColorHue, imageObjectMask);
 
             ApplyCorrectionWithMask(processingImage, correction, CorrectionType.hueSaturation, replaceMask);
 
@@ -182,7 +182,7 @@ namespace MetaCollect
             if (objectMask != null)
                 image.RemoveWriteMask();
         }
-        private IMagickImage<ushort> CreateHueRangeMask(IMagickImage<ushort> hsbImageForAnalysis, int startDegree, int endDegree, IMagickImage<ushort> objectMask)
+        private IMagickImage<byte> CreateHueRangeMask(IMagickImage<byte> hsbImageForAnalysis, int startDegree, int endDegree, IMagickImage<byte> objectMask)
         {
             //расширяем рейндж
             int Expanddegree = 6;
@@ -199,7 +199,7 @@ namespace MetaCollect
             else
                 operation = $"(u >= {hueStart.ToString(CultureInfo.InvariantCulture)} || u <= {hueEnd.ToString(CultureInfo.InvariantCulture)}) ? 0 : QuantumRange";
 
-            IMagickImage<ushort>? mask = hsbImageForAnalysis.Separate(Channels.Red).First();
+            IMagickImage<byte>? mask = hsbImageForAnalysis.Separate(Channels.Red).First();
             mask.Fx(operation, Channels.Red);
 
             if (objectMask != null)
@@ -217,10 +217,10 @@ namespace MetaCollect
             }
             return mask;
         }
-        private unsafe IMagickImage<ushort> CreateHueRangeMaskUnsafe(IMagickImage<ushort> hsbImageForAnalysis, int startDegree, int endDegree, IMagickImage<ushort> objectMask)
+        private unsafe IMagickImage<byte> CreateHueRangeMaskUnsafe(IMagickImage<byte> hsbImageForAnalysis, int startDegree, int endDegree, IMagickImage<byte> objectMask)
         {
-            int width = hsbImageForAnalysis.Width;
-            int height = hsbImageForAnalysis.Height;
+            int width = (int)hsbImageForAnalysis.Width;
+            int height = (int)hsbImageForAnalysis.Height;
             int channels = 3;
 
             //расширяем рейндж
@@ -234,7 +234,7 @@ namespace MetaCollect
             ushort hueStart = (ushort)((startDegree / 360.0) * maxValue);
             ushort hueEnd = (ushort)((endDegree / 360.0) * maxValue);
 
-            MagickImage result = new MagickImage(MagickColors.White, width, height);
+            MagickImage result = new MagickImage(MagickColors.White, (uint)width, (uint)height);
 
             using (var hsbPixels = hsbImageForAnalysis.GetPixelsUnsafe())
             {
@@ -242,8 +242,8 @@ namespace MetaCollect
                 {
                     Parallel.For(0, height, y =>
                     {
-                        ushort* hsbRow = (ushort*)hsbPixels.GetAreaPointer(0, y, width, 1);
-                        ushort* maskRow = (ushort*)maskPixels.GetAreaPointer(0, y, width, 1);
+                        ushort* hsbRow = (ushort*)hsbPixels.GetAreaPointer(0, y, (uint)width, 1);
+                        ushort* maskRow = (ushort*)maskPixels.GetAreaPointer(0, y, (uint)width, 1);
 
                         for (int x = 0; x < width; x++)
                         {

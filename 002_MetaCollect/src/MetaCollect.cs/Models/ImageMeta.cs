@@ -6,7 +6,7 @@ namespace MetaCollect
     public class BatchedImage
     {        
         public SkiaSharp.SKBitmap Image { get; set; }
-        public List<(int startX, int startY, int endX, int endY)> Batches { get; set; } = new();
+        public List<(int x, int y, int width, int height)> Batches { get; set; } = new();
         public int SelectedBatch { get; set; }
         public bool IsCanUpscaleWithoutBatch { get; set; }
     }

@@ -282,7 +282,7 @@ namespace MetaCollect
         public ReframeSettings Reframe { get; set; } = new ReframeSettings { Enabled = false };
         public int HeightLimit { get; set; } = 1500;
         public int WidthLimit { get; set; } = 1500;
-        public ResizeInterpolation ResizeInterpolation { get; set; } = ResizeInterpolation.Lanczos4Staged;
+        public ResizeInterpolation ResizeInterpolation { get; set; } = ResizeInterpolation.Lanczos3;
         public LimitResizeMode LimitResizeMode { get; set; } = LimitResizeMode.AutoMax;
         public int FinalJPEGCompression { get; set; } = 85;  
         public int CompressionThresholdKb { get; set; } = 100;

@@ -4,9 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using MetaCollect.Filters;
-using MetaCollect.Filters.Settings;
-using MetaCollect.Utility;
 using Newtonsoft.Json;
 
 namespace MetaCollect;
@@ -263,7 +260,7 @@ public class ImageProcessor
             if (filter.FilterType == FiltersTypes.reframe && _filterSettings.BackgroundRemoval.Enabled ||
                 filter.FilterType == FiltersTypes.aiBgRemove)
             {
-                var zeroChainFile = singleExecution ? filterIdx : 0;
+                var zeroChainFile = execution == ExecutionMode.chain ? 0 : filterIdx;
                 rembgZeroChainFile = zeroChainFile;
             }
 

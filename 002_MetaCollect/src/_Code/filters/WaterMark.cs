@@ -41,7 +41,7 @@ namespace MetaCollect
 
                             var (watermarkWidth, watermarkHeight) = GetWatermarkSize(magickImage);
 
-                            watermark.Resize(watermarkWidth, watermarkHeight);
+                            watermark.Resize((uint)watermarkWidth, (uint)watermarkHeight);
                             AdjustOpacity(watermark);
 
                             var (xPos, yPos) = GetPlacePosition(magickImage, watermark);
@@ -96,20 +96,20 @@ namespace MetaCollect
                     yPos = 10;
                     break;
                 case WatermarkPosition.TopRight:
-                    xPos = originalImage.Width - watermark.Width - PlaceMargin;
+                    xPos = (int)originalImage.Width - (int)watermark.Width - PlaceMargin;
                     yPos = 10;
                     break;
                 case WatermarkPosition.BottomLeft:
                     xPos = 10;
-                    yPos = originalImage.Height - watermark.Height - PlaceMargin;
+                    yPos = (int)originalImage.Height - (int)watermark.Height - PlaceMargin;
                     break;
                 case WatermarkPosition.BottomRight:
-                    xPos = originalImage.Width - watermark.Width - PlaceMargin;
-                    yPos = originalImage.Height - watermark.Height - PlaceMargin;
+                    xPos = (int)originalImage.Width - (int)watermark.Width - PlaceMargin;
+                    yPos = (int)originalImage.Height - (int)watermark.Height - PlaceMargin;
                     break;
                 case WatermarkPosition.Center:
-                    xPos = (originalImage.Width - watermark.Width) / 2;
-                    yPos = (originalImage.Height - watermark.Height) / 2;
+                    xPos = ((int)originalImage.Width - (int)watermark.Width) / 2;
+                    yPos = ((int)originalImage.Height - (int)watermark.Height) / 2;
                     break;
             }
 

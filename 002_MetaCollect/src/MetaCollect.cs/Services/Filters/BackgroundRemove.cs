@@ -85,7 +85,7 @@ namespace MetaCollect
                     var substrate = _imageHelper.ImageMaskShadowTools.CreateColorCanvas(new SKSizeI(image1.Width, image1.Height), fillColor);
                     string imageForSavingTemp = GetMaskTempName(imageForSaving);
 
-                    if (_filterSettings.BackgroundRemoval.Place == CutoutPostProcess.canvas)
+                    if (_filterSettings.BackgroundRemoval.Place == CutoutPostProcess.AsIs)
                     {
                         SaveSkBitmapAsPNG(binaryMask, imageForSavingTemp);
 
@@ -154,7 +154,7 @@ namespace MetaCollect
                 return _persistantInference;
             }
             var sessionOptions = GetONNXSessionConfig();
-            InferenceSession inferenceSession = new InferenceSession(Settings.GetInternalResource(GetModelName()), sessionOptions.SessionOption);
+            InferenceSession inferenceSession = new InferenceSession(Settings.GetInternalResource(GetModelName()), sessionOptions.session);
 
             if (_filterSettings.UsePersistenInferenceBgRemove)
             {

@@ -140,7 +140,7 @@ public class ImageEnchance : BaseFilter
             return _persistantInference;
         }
 
-        byte[] modelBytes = Settings.GetInternalResource(modelName);
+        byte[] modelBytes = File.ReadAllBytes(Settings.GetInternalResource(modelName));
         InferenceSession session = new InferenceSession(modelBytes, sessionConfig);
 
         if (_filterSettings.UsePersistenInferenceEnchance)
