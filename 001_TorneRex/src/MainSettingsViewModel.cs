@@ -5,9 +5,8 @@ using System;
 using System.Linq;
 using System.Windows.Input;
 using TorneRex.Properties;
-using Wpf.Ui;
 using System.Windows.Markup;
-using TorneRex.Models;
+using Settings = MetaCollect.Settings;
 
 namespace TorneRex
 {

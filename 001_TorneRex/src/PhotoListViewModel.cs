@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Input;
 using System.Windows;
-using Wpf.Ui;
 using System.Windows.Threading;
 using System.Threading;
 using System.Timers;

@@ -2,7 +2,6 @@ using MetaCollect;
 using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Threading.Tasks;
-using Wpf.Ui;
 
 namespace TorneRex
 {

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using System.Windows.Media;
 using TorneRex.Properties;
+using Settings = TorneRex.Properties.Settings;
 
 namespace TorneRex
 {
@@ -34,7 +35,7 @@ namespace TorneRex
             _maxSizeSettings = new SizeExcludeFormViewModel(new ExcludeSize(
                 _filterSettings.HeightLimit,
                 _filterSettings.WidthLimit,
-                ExludeSizeComparsionType.Max,
+                ExludeSizeComparsionType.LessOrEqual,
                 new List<string>()), false, false);
             _globalExcludes = new SizeListViewModel(filterSettings.GlobalExcludes, photoListService, appEventsMediator);
             InitIsExludedBySize();

@@ -54,10 +54,10 @@ namespace TorneRex
 
                 if (!settings.BaseSettingsCompleted)
                 {
-                    dialogViewModelSingleton.ShowDialog<FirstSettingsViewModel>(Dialogs.FirstSettings, isHaveCancelBtn: true,
+                    dialogViewModelSingleton.ShowDialog<FirstSettingsViewModel>(Dialogs.FirstSettings, isLarge: true,
                         title: "Перше налаштування",
-                        okBtnText: "Зберегти",
-                        calcelBtnText: "Вiдмiнити");
+                        ok: "Зберегти",
+                        cancelText: "Вiдмiнити");
 
                 }
                 else

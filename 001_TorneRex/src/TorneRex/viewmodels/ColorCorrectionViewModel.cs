@@ -94,7 +94,7 @@ namespace TorneRex
                 OnPropertyChanged(nameof(SelectedHueRange));
             }
         }
-        public bool IsShowRangeSelector => _colorCorrectionSettings.CorrectByChannels != CorrectionChannel.RGB;
+        public bool IsShowRangeSelector => _colorCorrectionSettings.CorrectByChannels != CorrectionChannel.all;
 
         private void AllPropsChanged()
         {

@@ -14,7 +14,7 @@ namespace TorneRex
         public ReframeSettingsViewModel(ReframeSettings reframeSettings)
         {
             _reframeSettings = reframeSettings;
-            _sizeRatioSettings = new SizeExcludeFormViewModel(new ExcludeSize(_reframeSettings.AspectRatioSize.Height, _reframeSettings.AspectRatioSize.Width, MetaCollect.ExludeSizeComparsionType.MustBeEqualOrLessSize, new List<string>()), false, false);
+            _sizeRatioSettings = new SizeExcludeFormViewModel(new ExcludeSize(_reframeSettings.AspectRatioSize.Height, _reframeSettings.AspectRatioSize.Width, MetaCollect.ExludeSizeComparsionType.LessOrEqual, new List<string>()), false, false);
             _sizeRatioSettings.OnUpdated += UpdateSettingsSize;
         }
 

@@ -4,6 +4,7 @@ using System.Timers;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
 using MetaCollect;
+using Settings = TorneRex.Properties.Settings;
 
 namespace TorneRex
 {

@@ -7,9 +7,9 @@ namespace TorneRex
     {
         public static readonly List<Option> EnchaceModels = new List<Option>
         {
-            new Option (Properties.Resources.BgModelGeneric, (int)MetaCollect.BgRemoveModel.Generic),
-            new Option (Properties.Resources.BgModelHuman, (int)MetaCollect.BgRemoveModel.Human),
-            new Option (Properties.Resources.BgModelQuality, (int)MetaCollect.BgRemoveModel.Quality),
+            new Option (Properties.Resources.BgModelGeneric, (int)MetaCollect.BgRemoveModel.generic),
+            new Option (Properties.Resources.BgModelHuman, (int)MetaCollect.BgRemoveModel.human),
+            new Option (Properties.Resources.BgModelQuality, (int)MetaCollect.BgRemoveModel.quality),
         };
 
         public static Option GetFirst() => EnchaceModels[0];
@@ -77,10 +77,10 @@ namespace TorneRex
     {
         public static readonly List<Option> ColorCorrectionChanels = new List<Option>
         {
-            new Option ("Усе зображення", (int)MetaCollect.CorrectionChannel.All),
-            new Option ("Червоний", (int)MetaCollect.CorrectionChannel.Red),
-            new Option ("Зелений", (int)MetaCollect.CorrectionChannel.Green),
-            new Option ("Синій", (int)MetaCollect.CorrectionChannel.Blue),
+            new Option ("Усе зображення", (int)MetaCollect.CorrectionChannel.all),
+            new Option ("Червоний", (int)MetaCollect.CorrectionChannel.red),
+            new Option ("Зелений", (int)MetaCollect.CorrectionChannel.green),
+            new Option ("Синій", (int)MetaCollect.CorrectionChannel.blue),
         };
 
         public static Option GetFirst() => ColorCorrectionChanels[0];
@@ -102,24 +102,24 @@ namespace TorneRex
     {
         public static readonly List<Option> HueRanges = new List<Option>
         {
-            new Option ("червоний", (int)MetaCollect.HueSaturationColorRanges.Red),
-            new Option ("помаранчевий", (int)MetaCollect.HueSaturationColorRanges.Orange),
-            new Option ("червоно - помаранчевий", (int)MetaCollect.HueSaturationColorRanges.RedOrange),
-            new Option ("жовтий", (int)MetaCollect.HueSaturationColorRanges.Yellow),
-            new Option ("помаранчево - жовтий", (int)MetaCollect.HueSaturationColorRanges.OrangeYellow),
-            new Option ("зелений", (int)MetaCollect.HueSaturationColorRanges.Green),
-            new Option ("жовто - зелений", (int)MetaCollect.HueSaturationColorRanges.YellowGreen),
-            new Option ("смарагдовий", (int)MetaCollect.HueSaturationColorRanges.BluishGreen),
-            new Option ("смарагдово - зелений", (int)MetaCollect.HueSaturationColorRanges.GreenBluish),
-            new Option ("блакитний", (int)MetaCollect.HueSaturationColorRanges.Cyan),
-            new Option ("смарагдово - блакитний", (int)MetaCollect.HueSaturationColorRanges.BluishCyan),
-            new Option ("синій", (int)MetaCollect.HueSaturationColorRanges.Blue),
-            new Option ("блакитно - синій", (int)MetaCollect.HueSaturationColorRanges.CyanBluish),
-            new Option ("фіолетовий", (int)MetaCollect.HueSaturationColorRanges.Violet),
-            new Option ("фіолетово - синій", (int)MetaCollect.HueSaturationColorRanges.BluishViolet),
-            new Option ("рожевий", (int)MetaCollect.HueSaturationColorRanges.Magenta),
-            new Option ("фіолетово - рожевий", (int)MetaCollect.HueSaturationColorRanges.MagentaViolet),
-            new Option ("рожево - червоний", (int)MetaCollect.HueSaturationColorRanges.RedMagenta),
+            new Option ("червоний", (int)MetaCollect.HueSaturationColorRanges.red),
+            new Option ("помаранчевий", (int)MetaCollect.HueSaturationColorRanges.orange),
+            new Option ("червоно - помаранчевий", (int)MetaCollect.HueSaturationColorRanges.orangeRed),
+            new Option ("жовтий", (int)MetaCollect.HueSaturationColorRanges.yellow),
+            new Option ("помаранчево - жовтий", (int)MetaCollect.HueSaturationColorRanges.orangeYellow),
+            new Option ("зелений", (int)MetaCollect.HueSaturationColorRanges.green),
+            new Option ("жовто - зелений", (int)MetaCollect.HueSaturationColorRanges.yellowGreen),
+            new Option ("смарагдовий", (int)MetaCollect.HueSaturationColorRanges.teal),
+            new Option ("смарагдово - зелений", (int)MetaCollect.HueSaturationColorRanges.greenTeal),
+            new Option ("блакитний", (int)MetaCollect.HueSaturationColorRanges.lightBlue),
+            new Option ("смарагдово - блакитний", (int)MetaCollect.HueSaturationColorRanges.tealLightBlue),
+            new Option ("синій", (int)MetaCollect.HueSaturationColorRanges.blue),
+            new Option ("блакитно - синій", (int)MetaCollect.HueSaturationColorRanges.lightBlueBlue),
+            new Option ("фіолетовий", (int)MetaCollect.HueSaturationColorRanges.violet),
+            new Option ("фіолетово - синій", (int)MetaCollect.HueSaturationColorRanges.blueViolet),
+            new Option ("рожевий", (int)MetaCollect.HueSaturationColorRanges.pink),
+            new Option ("фіолетово - рожевий", (int)MetaCollect.HueSaturationColorRanges.violetPink),
+            new Option ("рожево - червоний", (int)MetaCollect.HueSaturationColorRanges.pinkRed),
         };
 
         public static Option GetFirst() => HueRanges[0];
@@ -143,18 +143,18 @@ namespace TorneRex
         {
             new Option (TorneRex.Properties.Resources.ValueEqual, (int)MetaCollect.ExludeSizeComparsionType.Equal),
             new Option (TorneRex.Properties.Resources.ValueLess, (int)MetaCollect.ExludeSizeComparsionType.Less),
-            new Option (TorneRex.Properties.Resources.ValueMore, (int)MetaCollect.ExludeSizeComparsionType.More),
+            new Option (TorneRex.Properties.Resources.ValueMore, (int)MetaCollect.ExludeSizeComparsionType.Greater),
             new Option (TorneRex.Properties.Resources.ValueLessOrEqual, (int)MetaCollect.ExludeSizeComparsionType.LessOrEqual),
-            new Option (TorneRex.Properties.Resources.ValueMoreOrEqual, (int)MetaCollect.ExludeSizeComparsionType.MoreOrEqual),
+            new Option (TorneRex.Properties.Resources.ValueMoreOrEqual, (int)MetaCollect.ExludeSizeComparsionType.GreaterOrEqual),
         };
 
         public static readonly List<Option> ComparsionsSymbols = new List<Option>
         {
             new Option ("=", (int)MetaCollect.ExludeSizeComparsionType.Equal),
             new Option ("<", (int)MetaCollect.ExludeSizeComparsionType.Less),
-            new Option (">", (int)MetaCollect.ExludeSizeComparsionType.More),
+            new Option (">", (int)MetaCollect.ExludeSizeComparsionType.Greater),
             new Option ("<=", (int)MetaCollect.ExludeSizeComparsionType.LessOrEqual),
-            new Option (">=", (int)MetaCollect.ExludeSizeComparsionType.MoreOrEqual),
+            new Option (">=", (int)MetaCollect.ExludeSizeComparsionType.GreaterOrEqual),
         };
 
         public static Option GetFirst(bool isSymbol) => (isSymbol ? ComparsionsSymbols : Comparsions)[0];
@@ -176,9 +176,9 @@ namespace TorneRex
     {
         public static readonly List<Option> EnchaceModels = new List<Option>
         {
-            new Option (TorneRex.Properties.Resources.EnchanceFast, (int)MetaCollect.EnchanceModelTypes.FAST),
-            new Option (TorneRex.Properties.Resources.EnchanceQuality, (int)MetaCollect.EnchanceModelTypes.QUALITY),
-            new Option (TorneRex.Properties.Resources.EnchanceSuperFast, (int)MetaCollect.EnchanceModelTypes.SUPERFAST),
+            new Option (TorneRex.Properties.Resources.EnchanceFast, (int)MetaCollect.EnchanceModelTypes.fast),
+            new Option (TorneRex.Properties.Resources.EnchanceQuality, (int)MetaCollect.EnchanceModelTypes.quality),
+            new Option (TorneRex.Properties.Resources.EnchanceSuperFast, (int)MetaCollect.EnchanceModelTypes.superFast),
         };
 
         public static Option GetFirst() => EnchaceModels[0];
@@ -218,6 +218,22 @@ namespace TorneRex
             new Option(TorneRex.Properties.Resources.SortBySizeDesc, 4),
             new Option(TorneRex.Properties.Resources.SortBySize, 5),
         };
+
+        // Values of FilterOptions (their positions); All is also SortOptions' first, no sorting.
+        public const int All = 0;
+        public const int NotOk = 1;
+        public const int OK = 2;
+        public const int IsNotProcessed = 3;
+        public const int IsGloballyExluded = 4;
+        public const int IsFilterExluded = 5;
+        public const int ReadyToProcess = 6;
+
+        // Values of SortOptions (their positions).
+        public const int Alphabet = 1;
+        public const int BiggerSizeFirst = 2;
+        public const int SmallerSizeFirst = 3;
+        public const int BiggerFileSizeFirst = 4;
+        public const int SmallerFileSizeFirst = 5;
     }
 
     internal static class InterpolationOptions

@@ -28,7 +28,7 @@ namespace TorneRex
 
             _filterExcludes = filterSettings;
             InitSizesViewModels();
-            CreateForm = new SizeExcludeFormViewModel(new ExcludeSize(1000, 1000, ExludeSizeComparsionType.AreaEqualOrLess, new List<string>()), true);
+            CreateForm = new SizeExcludeFormViewModel(new ExcludeSize(1000, 1000, ExludeSizeComparsionType.LessOrEqual, new List<string>()), true, false);
             CreateForm.OnCreated += OnCreated;
             
             ShowCloseCreateFormCommand = new RelayCommand(ShowCloseCreateForm);

@@ -4,6 +4,7 @@ using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using TorneRex.Properties;
+using Settings = MetaCollect.Settings;
 
 namespace TorneRex
 {
