@@ -47,7 +47,6 @@ namespace MetaCollect
     public enum ExecutionMode
     {
         single,
-        multiple,
         chain,
     }
 

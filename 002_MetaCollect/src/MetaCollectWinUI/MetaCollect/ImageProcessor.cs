@@ -210,7 +210,7 @@ public class ImageProcessor
                     }
                 }
 
-                await ProcessSingleImageAsync(filters, image, ExecutionMode.multiple);
+                await ProcessSingleImageAsync(filters, image, ExecutionMode.chain);
 
                 if (_settings.ProcessSameImages && !image.IsError && image.Meta?.OriginalImageHash != null &&
                     image.Meta?.ProcessedImageHash != null)
@@ -260,7 +260,7 @@ public class ImageProcessor
             if (filter.FilterType == FiltersTypes.reframe && _filterSettings.BackgroundRemoval.Enabled ||
                 filter.FilterType == FiltersTypes.aiBgRemove)
             {
-                var zeroChainFile = execution == ExecutionMode.chain ? 0 : filterIdx;
+                var zeroChainFile = singleExecution ? filterIdx : 0;
                 rembgZeroChainFile = zeroChainFile;
             }
 
