@@ -108,6 +108,25 @@ public class StoreTests
     }
 
     [Fact]
+    public async Task UnsafeSyncOverACorruptStateClearsTheErrorAndSyncsTheFolder()
+    {
+        using var library = new Library();
+        Draw.Photo(library.ImagePath("a.jpg"));
+        await library.LoadAndSyncAsync();
+        Draw.Photo(library.ImagePath("new.jpg"));
+        File.WriteAllText(Settings.LastPhotoSate, "{ not json");
+        library.Restart();
+        await library.Store.LoadCurrentAndPreviousPhotosAsync();
+
+        await library.Store.LoadCurrentAndPreviousPhotosAsync(true);
+        await library.Store.SyncChangesAsync(true);
+
+        Assert.False(library.Store.IsAnyLoadError);
+        Assert.True(File.Exists(library.BackupPath("new.jpg")));
+        Assert.Equal(2, JsonConvert.DeserializeObject<List<ImageMeta>>(File.ReadAllText(Settings.LastPhotoSate))!.Count);
+    }
+
+    [Fact]
     public async Task UnreadableFilesGetTheirErrorReason()
     {
         using var library = new Library();

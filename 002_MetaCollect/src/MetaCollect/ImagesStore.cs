@@ -146,7 +146,7 @@ namespace MetaCollect
 
         private async Task LoadPreviousMetaAsync(bool forceLoad = false)
         {
-            (var list, var dict) = await LoadPreviousPhotosAsync();
+            (var list, var dict) = await LoadPreviousPhotosAsync(forceLoad);
             if (CriticalStateLoadError)
                 return;
             PreviousImages = list;
