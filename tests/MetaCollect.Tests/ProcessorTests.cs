@@ -110,24 +110,26 @@ public class ProcessorTests
     }
 
     [Theory]
-    [InlineData(WatermarkPosition.TopLeft, 40, 32)]
-    [InlineData(WatermarkPosition.BottomRight, 150, 107)]
-    [InlineData(WatermarkPosition.Center, 100, 75)]
-    public async Task WatermarkIsPlacedAtItsPositionAndSize(WatermarkPosition position, int x, int y)
+    [InlineData(WatermarkPosition.TopLeft, 40, 32, 1, 0)]
+    [InlineData(WatermarkPosition.BottomRight, 150, 107, 1, 0)]
+    [InlineData(WatermarkPosition.Center, 100, 75, 0.5, 127)]
+    public async Task WatermarkIsPlacedAtItsPositionSizeAndOpacity(WatermarkPosition position, int x, int y, double opacity, int green)
     {
         using var library = await LibraryWithPhotosAsync(l => Draw.Object(l.ImagePath("a.png"), 200, 150, SKColors.White, SKColors.White, SKRectI.Empty));
         string watermark = Path.Combine(library.Root, "mark.png");
         Draw.Object(watermark, 40, 40, SKColors.Red, SKColors.Red, SKRectI.Empty);
         library.FilterSettings.Watermark.Enabled = true;
         library.FilterSettings.Watermark.Path = watermark;
-        library.FilterSettings.Watermark.Opacity = 1;
+        library.FilterSettings.Watermark.Opacity = opacity;
         library.FilterSettings.Watermark.Position = position;
 
         await library.Processor.ProcessImagesAsync();
 
         using var result = Draw.Load(library.ImagePath("a.png"));
-        Assert.Equal(SKColors.Red, result.GetPixel(x, y));
-        Assert.Equal(45 * 45, result.Pixels.Count(pixel => pixel == SKColors.Red)); // 30% of the photo, in the mark's ratio
+        SKColor marked = result.GetPixel(x, y);
+        Assert.Equal(255, marked.Red);
+        Assert.InRange(marked.Green, green - 3, green + 3);
+        Assert.Equal(45 * 45, result.Pixels.Count(pixel => pixel == marked)); // 30% of the photo, in the mark's ratio
     }
 
     [Fact]
