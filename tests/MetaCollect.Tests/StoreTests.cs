@@ -127,7 +127,7 @@ public class StoreTests
     }
 
     [Fact]
-    public async Task UnreadableFilesGetTheirErrorReason()
+    public async Task UnreadableFilesGetTheirErrorReasonAndTheOthersAreStillProcessed()
     {
         using var library = new Library();
         File.WriteAllText(library.ImagePath("broken.jpg"), "not an image");
@@ -139,5 +139,11 @@ public class StoreTests
         Assert.Equal(ErrorReasons.MetaLoadError, photos["broken.jpg"].ErrorReason);
         Assert.Equal(ErrorReasons.WrongFormat, (await library.ImagesLoader.GetSinglePhotoAsync(new FileInfo(gif))).ErrorReason);
         Assert.Null(await library.ImageHelper.ImageLoadersSavers.GetImageHashAsync(Path.Combine(library.Root, "missing.jpg")));
+
+        Draw.Photo(library.ImagePath("good.jpg"));
+        await library.LoadAndSyncAsync();
+        await library.Processor.ProcessImagesAsync();
+        Assert.Equal(ErrorReasons.ConvertError, library.Photo("broken.jpg").ErrorReason);
+        Assert.True(library.Photo("good.jpg").IsProcessed);
     }
 }
