@@ -20,8 +20,6 @@ public class AiFilterTests
         return library;
     }
 
-    private static int Brightness(SKColor color) => color.Red + color.Green + color.Blue;
-
     [Theory]
     [InlineData(EnchanceModelTypes.superFast, 200, 200, 2)] // one tile
     [InlineData(EnchanceModelTypes.fast, 300, 200, 4)] // split into tiles
@@ -87,7 +85,7 @@ public class AiFilterTests
         await library.Processor.ProcessImagesAsync();
 
         using var result = Draw.Load(library.ImagePath("a.png"));
-        Assert.True(Brightness(result.GetPixel(100, _objectRect.Bottom + 3)) < Brightness(_fill) - 60);
+        Assert.True(Draw.Brightness(result.GetPixel(100, _objectRect.Bottom + 3)) < Draw.Brightness(_fill) - 60);
         Assert.Equal(_fill, result.GetPixel(5, 5));
         Assert.Equal(_object, result.GetPixel(100, 60));
     }

@@ -43,8 +43,7 @@ public class Library : IDisposable
         FileOperations = new FileOperations(Settings, Logger);
         ImagesLoader = new ImagesLoader(ImageHelper, FileOperations);
         ChangesDetector = new ChangesDetector(ImageHelper, FileOperations);
-        Store = new ImagesStore(Settings, ImagesLoader, ChangesDetector, FileOperations, new ParallelThreadHelper(), ImageHelper, Logger);
-        Processor = new ImageProcessor(Store, FileOperations, FilterSettings, ImageHelper, Settings, SettingsFactory, Logger);
+        Restart();
     }
 
     public string Root { get; }
@@ -56,13 +55,13 @@ public class Library : IDisposable
     public FileOperations FileOperations { get; }
     public ImagesLoader ImagesLoader { get; }
     public ChangesDetector ChangesDetector { get; }
-    public ImagesStore Store { get; private set; }
-    public ImageProcessor Processor { get; private set; }
+    public ImagesStore Store { get; private set; } = null!;
+    public ImageProcessor Processor { get; private set; } = null!;
 
     public string ImagePath(string name) => Path.Combine(Settings.ImagesFolder, name);
     public string BackupPath(string name) => Path.Combine(Settings.BackupFolder, name);
 
-    /// <summary>A new store and processor over the same folders and state, as at the program's next start.</summary>
+    /// <summary>A new store and processor over the same folders and state, as at the program's (next) start.</summary>
     public void Restart()
     {
         Store = new ImagesStore(Settings, ImagesLoader, ChangesDetector, FileOperations, new ParallelThreadHelper(), ImageHelper, Logger);
@@ -125,4 +124,6 @@ public static class Draw
     }
 
     public static SKBitmap Load(string path) => SKBitmap.Decode(path);
+
+    public static int Brightness(SKColor color) => color.Red + color.Green + color.Blue;
 }

@@ -5,7 +5,6 @@ namespace MetaCollect.Tests;
 
 public class ProcessorTests
 {
-    private static readonly SKColor _background = new(230, 230, 230);
     private static readonly SKColor _object = new(40, 40, 160);
 
     private static async Task<Library> LibraryWithPhotosAsync(Action<Library> drawPhotos)
@@ -30,8 +29,6 @@ public class ProcessorTests
                 sum += channel(bitmap.GetPixel(x, y));
         return sum / (bitmap.Width * bitmap.Height);
     }
-
-    private static int Brightness(SKColor color) => color.Red + color.Green + color.Blue;
 
     [Fact]
     public async Task ReframeFindsTheObjectAndFramesItToTheRatioWithPaddings()
@@ -101,7 +98,7 @@ public class ProcessorTests
             long sum = 0;
             for (int y = 0; y < bitmap.Height; y++)
                 for (int x = 1; x < bitmap.Width; x++)
-                    sum += Math.Abs(Brightness(bitmap.GetPixel(x, y)) - Brightness(bitmap.GetPixel(x - 1, y)));
+                    sum += Math.Abs(Draw.Brightness(bitmap.GetPixel(x, y)) - Draw.Brightness(bitmap.GetPixel(x - 1, y)));
             return sum;
         }
         using var original = Draw.Load(library.BackupPath("a.png"));
