@@ -39,6 +39,23 @@ public class AiFilterTests
     }
 
     [Fact]
+    public async Task GreyPhotoIsUpscaledAndLimited()
+    {
+        using var library = new Library();
+        Draw.Object(library.ImagePath("a.png"), 400, 400, new SKColor(220, 220, 220), new SKColor(90, 90, 90), new SKRectI(100, 100, 300, 300));
+        await library.LoadAndSyncAsync();
+        library.FilterSettings.WidthLimit = 200;
+        library.FilterSettings.HeightLimit = 200;
+        library.FilterSettings.Enchance.Enabled = true;
+
+        await library.Processor.ProcessImagesAsync();
+
+        Assert.True(library.Photo("a.png").IsProcessed, library.Photo("a.png").ErrorReason.ToString());
+        using var result = Draw.Load(library.ImagePath("a.png"));
+        Assert.Equal((200, 200), (result.Width, result.Height));
+    }
+
+    [Fact]
     public async Task BackgroundRemovalFillsAroundTheObject()
     {
         using var library = await LibraryWithObjectAsync();

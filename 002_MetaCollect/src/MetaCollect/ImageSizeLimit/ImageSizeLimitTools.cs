@@ -35,7 +35,7 @@ public class ImageSizeLimitTools
 
             image.FilterType = GetFilterType(interpolation);
             image.Resize(new MagickGeometry((uint)newSize.Width, (uint)newSize.Height) { IgnoreAspectRatio = true });
-            image.Write(path);
+            image.Write(path, MagickFormat.Png24);
             return true;
         }
         catch (Exception ex)
