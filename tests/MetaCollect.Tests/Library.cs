@@ -115,6 +115,18 @@ public static class Draw
         Save(bitmap, path);
     }
 
+    /// <summary>A flat grey image with random noise of ±20 in each channel.</summary>
+    public static void Noise(string path, int width, int height)
+    {
+        var random = new Random(1);
+        byte Noisy() => (byte)(128 + random.Next(-20, 21));
+        using var bitmap = new SKBitmap(width, height);
+        for (int y = 0; y < height; y++)
+            for (int x = 0; x < width; x++)
+                bitmap.SetPixel(x, y, new SKColor(Noisy(), Noisy(), Noisy()));
+        Save(bitmap, path);
+    }
+
     public static void Save(SKBitmap bitmap, string path)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);

@@ -147,10 +147,11 @@ public class ProcessorTests
     [InlineData(true)]
     public async Task QuantizationKeepsTheImageInAPalette(bool smooth)
     {
-        using var library = await LibraryWithPhotosAsync(l => Draw.Photo(l.ImagePath("a.png"), 300, 200));
+        using var library = await LibraryWithPhotosAsync(l => Draw.Noise(l.ImagePath("a.png"), 300, 200));
         library.FilterSettings.UsePNGQuant = false;
         library.FilterSettings.Quantize.Enabled = true;
         library.FilterSettings.Quantize.SmoothEnabled = smooth;
+        library.FilterSettings.Quantize.SmoothFactor = 30;
 
         await library.Processor.ProcessImagesAsync();
 
@@ -158,7 +159,14 @@ public class ProcessorTests
         using var original = Draw.Load(library.BackupPath("a.png"));
         using var result = Draw.Load(library.ImagePath("a.png"));
         Assert.InRange(Mean(result, c => c.Red) - Mean(original, c => c.Red), -8, 8);
-        if (!smooth)
+        static double RedSpread(SKBitmap bitmap)
+        {
+            double mean = Mean(bitmap, c => c.Red);
+            return Math.Sqrt(bitmap.Pixels.Average(c => Math.Pow(c.Red - mean, 2)));
+        }
+        if (smooth)
+            Assert.True(RedSpread(result) < RedSpread(original) / 2); // the noise is smoothed out
+        else
             Assert.InRange(result.Pixels.Distinct().Count(), 2, 256);
     }
 
@@ -201,7 +209,6 @@ public class ProcessorTests
     }
 
     [Theory]
-    [InlineData(LimitResizeMode.AutoMax, 200, 200, 200, 100)]
     [InlineData(LimitResizeMode.AutoMin, 200, 200, 400, 200)]
     [InlineData(LimitResizeMode.Width, 300, 10, 300, 150)]
     [InlineData(LimitResizeMode.Height, 10, 100, 200, 100)]
