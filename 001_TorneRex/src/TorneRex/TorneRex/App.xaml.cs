@@ -33,7 +33,7 @@ namespace TorneRex
                 Dispatcher.UnhandledException += Dispatcher_UnhandledException;
 
                 var imageProcessor = Container.GetRequiredService<ImageProcessor>();
-                imageProcessor.OnProcessCanceled += OnCanCloseWindow;
+                imageProcessor.OnProcessingChnaged += OnCanCloseWindow;
 
                 var fileOperations = Container.GetRequiredService<FileOperations>();
                 fileOperations.CleanTempFolder();
@@ -103,13 +103,14 @@ namespace TorneRex
             Resources.Add("PathToPreviewBitmapConverter", resConverter);
         }
 
-        private void OnCanCloseWindow()
+        private async void OnCanCloseWindow()
         {
-            if (!isMainWindowClosing)
+            if (!isMainWindowClosing || Container.GetRequiredService<ImageProcessor>().IsProcessing)
             {
                 return;
             }
 
+            await SaveBeforeExit();
             this.Shutdown();
         }
 
