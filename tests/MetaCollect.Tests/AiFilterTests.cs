@@ -123,6 +123,7 @@ public class AiFilterTests
         using var result = Draw.Load(library.ImagePath("a.png"));
         Assert.True(library.Photo("a.png").IsProcessed);
         Assert.True(RedRange(result) > RedRange(original) + 30);
+        Assert.True(result.GetPixel(100, 75).Blue > result.GetPixel(100, 75).Red); // the bluish object stays bluish
     }
 
     [Theory]

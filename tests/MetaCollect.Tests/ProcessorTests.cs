@@ -225,6 +225,23 @@ public class ProcessorTests
         Assert.Equal((width, height), (result.Width, result.Height));
     }
 
+    [Theory]
+    [InlineData("a.jpg", SKEncodedImageFormat.Jpeg, 255)]
+    [InlineData("a.png", SKEncodedImageFormat.Png, 128)] // the half-transparent background stays so
+    public void SizeLimitKeepsTheFilesFormat(string name, SKEncodedImageFormat format, byte cornerAlpha)
+    {
+        using var library = new Library();
+        string path = Path.Combine(library.Root, name);
+        Draw.Object(path, 600, 300, new SKColor(0, 0, 0, 128), _object, new SKRectI(100, 50, 500, 250));
+
+        Assert.True(library.ImageHelper.ImageSizeLimit.LimitImageSize(path, 300, 300, ResizeInterpolation.Bicubic, LimitResizeMode.Width));
+
+        using (var codec = SKCodec.Create(path))
+            Assert.Equal(format, codec.EncodedFormat);
+        using var result = Draw.Load(path);
+        Assert.Equal((300, 150, cornerAlpha), (result.Width, result.Height, result.GetPixel(3, 3).Alpha));
+    }
+
     [Fact]
     public async Task FinalOutputKeepsTheFormatAndCompressesOverTheThreshold()
     {

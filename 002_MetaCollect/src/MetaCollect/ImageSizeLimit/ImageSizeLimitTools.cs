@@ -35,7 +35,8 @@ public class ImageSizeLimitTools
 
             image.FilterType = GetFilterType(interpolation);
             image.Resize(new MagickGeometry((uint)newSize.Width, (uint)newSize.Height) { IgnoreAspectRatio = true });
-            image.Write(path, MagickFormat.Png24);
+            // A PNG stays 8 bits a channel (the chain's pixel reads expect no grey PNG), a JPEG stays a JPEG.
+            image.Write(path, image.Format != MagickFormat.Png ? image.Format : image.HasAlpha ? MagickFormat.Png32 : MagickFormat.Png24);
             return true;
         }
         catch (Exception ex)
