@@ -85,6 +85,10 @@ namespace TorneRex
 		#region load image source
 		private void LoadImageSource(string imagePath)
         {
+            // A load still running for the previous path must not replace this path's image.
+            _currentLoadId++;
+            IsLoading = false;
+
             if (string.IsNullOrEmpty(imagePath))
             {
                 ImageSource = null;

@@ -200,7 +200,7 @@ namespace TorneRex
 			SetError(nameof(ImagesFolder),
 				isImageFolderCorrect ? null : Resources.NoImagesFolder);
 			SetError(nameof(ImagesBackupFolder),
-				isSameFolder ? Resources.SameFolder : null);
+				isSameFolder ? Resources.SameFolder : isBackupCorrect ? null : Resources.NoBackupFolder);
 		}
 
         #endregion

@@ -38,7 +38,8 @@ namespace TorneRex
         {
             InitializeComponent();
             InitMatrixHandlers();
-            SubscribeToImageSourceChanged();
+            Loaded += (s, e) => SubscribeToImageSourceChanged();
+            Unloaded += (s, e) => UnsubscribeToImageSourceChanged();
         }
 
         private void SubscribeToImageSourceChanged() {

@@ -84,7 +84,7 @@ namespace TorneRex
             get => !_settings.ShdadowColorSettings.UseObjectShadow;
             set
             {
-                _settings.ShdadowColorSettings.UseObjectShadow = !_settings.ShdadowColorSettings.UseObjectShadow;
+                _settings.ShdadowColorSettings.UseObjectShadow = !value;
                 OnPropertyChanged(nameof(ShadowColorType));
             }
         }

@@ -124,7 +124,7 @@ namespace TorneRex
 
             SetError(nameof(ImagesBackupFolder), isValidBackupFolder ? null : Resources.NoBackupFolder);
             SetError(nameof(ImagesFolder), isValidImageFolder ? null : Resources.NoImagesFolder);
-            SetError(nameof(ImagesBackupFolder), isValidFoldersGroup ? Resources.SameFolder : null);
+            SetError(nameof(ImagesBackupFolder), isValidFoldersGroup ? Resources.SameFolder : isValidBackupFolder ? null : Resources.NoBackupFolder);
         }
 
         private void OnMetaPercentChanged(int percent)
