@@ -126,6 +126,21 @@ public class AiFilterTests
         Assert.True(result.GetPixel(100, 75).Blue > result.GetPixel(100, 75).Red); // the bluish object stays bluish
     }
 
+    [Fact]
+    public async Task AiColorCorrectionKeepsAGreyPhotoGrey()
+    {
+        using var library = new Library();
+        Draw.Object(library.ImagePath("a.png"), 200, 150, new SKColor(200, 200, 200), new SKColor(60, 60, 60), _objectRect);
+        await library.LoadAndSyncAsync();
+        library.FilterSettings.UsePNGQuant = false;
+        library.FilterSettings.AIColorCorrection = true;
+
+        await library.Processor.ProcessImagesAsync();
+
+        using var result = Draw.Load(library.ImagePath("a.png"));
+        Assert.All(new[] { result.GetPixel(5, 5), result.GetPixel(100, 60) }, p => Assert.InRange(p.Red - p.Blue, -3, 3));
+    }
+
     [Theory]
     [InlineData("fast-upscale.onnx", ErrorReasons.EnchanceCriticalError)]
     [InlineData("rembg.onnx", ErrorReasons.BgCriticalError)]

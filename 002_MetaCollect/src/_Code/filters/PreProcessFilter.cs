@@ -123,7 +123,8 @@ namespace MetaCollect
 
             // (pixel - mean_t) / std_t * std_r + mean_r
             CvInvoke.Subtract(normalized, new ScalarArray(targetMean.V0), normalized);
-            CvInvoke.Divide(normalized, new ScalarArray(targetStd.V0), normalized);
+            // A flat channel (the colour channels of a grey photo) has no spread to divide by.
+            CvInvoke.Divide(normalized, new ScalarArray(Math.Max(targetStd.V0, 1e-6)), normalized);
             CvInvoke.Multiply(normalized, new ScalarArray(refStd.V0), normalized);
             CvInvoke.Add(normalized, new ScalarArray(refMean.V0), normalized);
 
