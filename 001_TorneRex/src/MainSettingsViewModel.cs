@@ -199,8 +199,8 @@ namespace TorneRex
 				isBackupCorrect ? null : Resources.NoBackupFolder);
 			SetError(nameof(ImagesFolder),
 				isImageFolderCorrect ? null : Resources.NoImagesFolder);
-			SetError(nameof(ImagesBackupFolder),
-				isSameFolder ? Resources.SameFolder : isBackupCorrect ? null : Resources.NoBackupFolder);
+			if (isSameFolder)
+				SetError(nameof(ImagesBackupFolder), Resources.SameFolder);
 		}
 
         #endregion

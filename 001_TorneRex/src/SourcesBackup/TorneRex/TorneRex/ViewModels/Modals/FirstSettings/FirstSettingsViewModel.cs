@@ -124,7 +124,8 @@ namespace TorneRex
 
             SetError(nameof(ImagesBackupFolder), isValidBackupFolder ? null : Resources.NoBackupFolder);
             SetError(nameof(ImagesFolder), isValidImageFolder ? null : Resources.NoImagesFolder);
-            SetError(nameof(ImagesBackupFolder), isValidFoldersGroup ? Resources.SameFolder : isValidBackupFolder ? null : Resources.NoBackupFolder);
+            if (isValidFoldersGroup)
+                SetError(nameof(ImagesBackupFolder), Resources.SameFolder);
         }
 
         private void OnMetaPercentChanged(int percent)
