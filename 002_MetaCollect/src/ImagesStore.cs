@@ -5,8 +5,8 @@ using System.Diagnostics.CodeAnalysis;
 namespace MetaCollect
 {
     /// <summary>
-    /// Manages the storage^ synchronization^ and retrieval of image metadata for both^ current^ and previously stored images.
-    /// This class handles operations related to^ loading^ comparing^ and tracking changes in images^ and it maintains the backup state.
+    /// Manages the storage, synchronization, and retrieval of image metadata for both current and previously stored images.
+    /// This class handles operations related to loading, comparing, and tracking changes in images, and it maintains the backup state.
     /// </summary>
     public class ImagesStore
     {

@@ -49,8 +49,8 @@ namespace MetaCollect
             {
                 try
                 {
-                    var sessionOptions = GetInferenceSession();
-                    using var output = EvaluateModel(imageForProcessing, sessionOptions);
+                    var inferenceSession = GetInferenceSession();
+                    using var output = EvaluateModel(imageForProcessing, inferenceSession);
                     var firstOutput = output?.FirstOrDefault();
 
                     if (firstOutput == null)
@@ -59,21 +59,21 @@ namespace MetaCollect
                         return new FilterResult();
                     }
 
-                    using SKBitmap? image1 = _imageHelper.ImageLoadersSavers.GetImage(imageForProcessing);
-                    if (image1 == null)
+                    using SKBitmap? sourceImage = _imageHelper.ImageLoadersSavers.GetImage(imageForProcessing);
+                    if (sourceImage == null)
                     {
                         return new FilterResult() { ErrorReason = ErrorReasons.TempLoadError };
                     }
 
 
-                    using SKBitmap binaryMask = _imageHelper.ImageAiTools.CreateBinaryMaskFromTensor(firstOutput, new SKSizeI(image1.Width, image1.Height), GetBackNormalizeType());
+                    using SKBitmap binaryMask = _imageHelper.ImageAiTools.CreateBinaryMaskFromTensor(firstOutput, new SKSizeI(sourceImage.Width, sourceImage.Height), GetBackNormalizeType());
 
                     firstOutput.Dispose();
                     output?.Dispose();
 
                     if (!_filterSettings.UsePersistenInferenceBgRemove)
                     {
-                        sessionOptions.Dispose();
+                        inferenceSession.Dispose();
                     }
 
 
@@ -82,7 +82,7 @@ namespace MetaCollect
                             _filterSettings.BackgroundRemoval.FillColor.Green,
                             _filterSettings.BackgroundRemoval.FillColor.Blue);
 
-                    var substrate = _imageHelper.ImageMaskShadowTools.CreateColorCanvas(new SKSizeI(image1.Width, image1.Height), fillColor);
+                    var substrate = _imageHelper.ImageMaskShadowTools.CreateColorCanvas(new SKSizeI(sourceImage.Width, sourceImage.Height), fillColor);
                     string imageForSavingTemp = GetMaskTempName(imageForSaving);
 
                     if (_filterSettings.BackgroundRemoval.Place == CutoutPostProcess.AsIs)
@@ -95,10 +95,10 @@ namespace MetaCollect
                                 _filterSettings.BackgroundRemoval.DropShadowSettings,
                                 _filterSettings.BackgroundRemoval.ShdadowColorSettings,
                                 binaryMask,
-                                image1,
+                                sourceImage,
                                 fillColor);
                         }
-                        using var result = _imageHelper.ImageMaskShadowTools.CutAndMixByMask(image1, binaryMask, substrate);
+                        using var result = _imageHelper.ImageMaskShadowTools.CutAndMixByMask(sourceImage, binaryMask, substrate);
                         SaveSkBitmapAsPNG(result, imageForSaving);
                     }
                     else
@@ -106,7 +106,7 @@ namespace MetaCollect
                         var padding = _imageHelper.ImageMaskShadowTools.GetAvColorAndMaskBoundingBox(binaryMask, binaryMask);
                         var newSize = _imageHelper.ImageCompositing.AddPadingsToImage(padding.rect, _filterSettings.BackgroundRemoval.SidePercentPadding);
                         using var centeredMask = _imageHelper.ImageCompositing.PlaceInNewCenter(binaryMask, padding.rect, newSize, new SKColor(0, 0, 0));
-                        using var centeredImage = _imageHelper.ImageCompositing.PlaceInNewCenter(image1, padding.rect, newSize, new SKColor(0, 0, 0));
+                        using var centeredImage = _imageHelper.ImageCompositing.PlaceInNewCenter(sourceImage, padding.rect, newSize, new SKColor(0, 0, 0));
 
                         substrate = _imageHelper.ImageMaskShadowTools.CreateColorCanvas(new SKSizeI(centeredImage.Width, centeredImage.Height), fillColor);
 

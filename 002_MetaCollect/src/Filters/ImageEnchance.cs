@@ -179,7 +179,7 @@ public class ImageEnchance : BaseFilter
     private int EstimateBatchSize(long modelSize, SKBitmap image, bool cudaAppended)
     {
         var memory = GC.GetGCMemoryInfo();
-        long availableMemory = (long)((double)memory.TotalAvailableMemoryBytes * 0.6d);
+        long availableMemory = (long)(memory.TotalAvailableMemoryBytes * 0.6d);
 
 
         if (_filterSettings.UseGPUComputation & cudaAppended)
@@ -191,7 +191,7 @@ public class ImageEnchance : BaseFilter
         int height = image.Height;
         int width = image.Width;
 
-        long dataSizeInternal = (long)image.ByteCount;
+        long dataSizeInternal = image.ByteCount;
 
         long maxImageSize = (modelSize / 53248) * dataSizeInternal;
         long optimizedAvailableMemory = (width * height * availableMemory) / maxImageSize;

@@ -64,13 +64,13 @@ namespace MetaCollect
                 throw new Exception("Не вдалося отримати зображення після обробки");
             }
 
-            var bitmapCorrectedReside = bitmapCorrected.Resize(new SKSizeI(imageBitmap.Width, imageBitmap.Height), SKFilterQuality.High);
+            var bitmapCorrectedResized = bitmapCorrected.Resize(new SKSizeI(imageBitmap.Width, imageBitmap.Height), SKFilterQuality.High);
 
             using var image = _imageHelper.EmguMat.SkBitmapToMat(imageBitmap);
-            using var corrected = _imageHelper.EmguMat.SkBitmapToMat(bitmapCorrectedReside);
+            using var corrected = _imageHelper.EmguMat.SkBitmapToMat(bitmapCorrectedResized);
 
             imageBitmap.Dispose();
-            bitmapCorrectedReside.Dispose();
+            bitmapCorrectedResized.Dispose();
             bitmapCorrected.Dispose();
 
             if (image.IsEmpty || corrected.IsEmpty)
@@ -166,7 +166,7 @@ namespace MetaCollect
             }
 
             var sessionOptions = GetONNXSessionConfig();
-            var session = new InferenceSession(Settings.GetInternalResource("deeplpf.onnx"), sessionOptions.Item1);
+            var session = new InferenceSession(Settings.GetInternalResource("deeplpf.onnx"), sessionOptions.session);
 
             if (_filterSettings.UsePersistenInferenceAutoColorCorrection)
             {

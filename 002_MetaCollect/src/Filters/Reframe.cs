@@ -126,9 +126,9 @@ namespace MetaCollect
             });
         }
 
-        private Rectangle GetImageCutPosition(SKBitmap image, bool blockDummyFoundOfBoundingBox)
+        private Rectangle GetImageCutPosition(SKBitmap image, bool skipFindObject)
         {
-            if (blockDummyFoundOfBoundingBox || !_filterSettings.Reframe.FindObject)
+            if (skipFindObject || !_filterSettings.Reframe.FindObject)
             {
                 return new Rectangle(0, 0, image.Width, image.Height);
             }

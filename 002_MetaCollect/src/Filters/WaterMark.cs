@@ -32,7 +32,7 @@ namespace MetaCollect
                             return new FilterResult() { ErrorReason = ErrorReasons.TempLoadError };
                         }
 
-                        using (var watermark = LoadWhaterMark())
+                        using (var watermark = LoadWatermark())
                         {
                             if (watermark == null)
                             {
@@ -62,7 +62,7 @@ namespace MetaCollect
 
         }
 
-        private MagickImage? LoadWhaterMark()
+        private MagickImage? LoadWatermark()
         {
             if (string.IsNullOrEmpty(_filterSettings.Watermark.Path) || !File.Exists(_filterSettings.Watermark.Path))
             {

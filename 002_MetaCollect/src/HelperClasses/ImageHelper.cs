@@ -39,9 +39,9 @@ public class ImageHelper
         { Formats.Png, ".png" },
     };
 
-    public string GetFormat(Formats color)
+    public string GetFormat(Formats format)
     {
-        return FormatsStringMapping[color];
+        return FormatsStringMapping[format];
     }
 
     public List<string> GetFormatsPatterns()

@@ -143,20 +143,20 @@ public class ImageAITools
             for (int pixelIndex = 0; pixelIndex < total; pixelIndex++)
             {
                 float val = ptr[pixelIndex];
-                byte index;
+                byte maskValue;
                 switch (normalizeType)
                 {
                     case BackNormalizeType.Standart:
-                        index = (byte)(val * 255);
+                        maskValue = (byte)(val * 255);
                         break;
                     case BackNormalizeType.Clamp:
-                        index = (byte)Math.Max(0, Math.Min(255, val * 255));
+                        maskValue = (byte)Math.Max(0, Math.Min(255, val * 255));
                         break;
                     default:
-                        index = (byte)(val * 255);
+                        maskValue = (byte)(val * 255);
                         break;
                 }
-                imagePtr[pixelIndex] = new SKColor(index, index, index, 255); // якщо маса білий, то внітрення частина, вона лишається. 
+                imagePtr[pixelIndex] = new SKColor(maskValue, maskValue, maskValue, 255); // якщо маса білий, то внітрення частина, вона лишається. 
             }
         }
 
@@ -186,18 +186,18 @@ public class ImageAITools
         var pointer = image.GetPixels();
         int total = height * width;
 
-        int index1 = 0;
-        int index2 = total;
-        int index3 = 2 * total;
+        int redOffset = 0;
+        int greenOffset = total;
+        int blueOffset = 2 * total;
 
         fixed (float* ptr = &bufferSpan[0])
         {
             var imagePtr = (SKColor*)pointer.ToPointer();
             for (int pixelIndex = 0; pixelIndex < total; pixelIndex++)
             {
-                float r = ptr[index1 + pixelIndex] * 255;
-                float g = ptr[index2 + pixelIndex] * 255;
-                float b = ptr[index3 + pixelIndex] * 255;
+                float r = ptr[redOffset + pixelIndex] * 255;
+                float g = ptr[greenOffset + pixelIndex] * 255;
+                float b = ptr[blueOffset + pixelIndex] * 255;
 
                 byte rByte = (byte)(r < 0 ? 0 : r > 255 ? 255 : r);
                 byte gByte = (byte)(g < 0 ? 0 : g > 255 ? 255 : g);
