@@ -33,7 +33,7 @@ namespace TorneRex
                 Dispatcher.UnhandledException += Dispatcher_UnhandledException;
 
                 var imageProcessor = Container.GetRequiredService<ImageProcessor>();
-                imageProcessor.OnProcessingChnaged += OnCanCloseWindow;
+                imageProcessor.OnProcessingChanged += OnCanCloseWindow;
 
                 var fileOperations = Container.GetRequiredService<FileOperations>();
                 fileOperations.CleanTempFolder();

@@ -32,7 +32,7 @@ namespace TorneRex
             _globActionsViewModel = globActionsViewModel;   
             _dialogViewModel = dialogViewModel;
             GetFolder = new RelayCommand<string>(SetFolder);
-            _imageProcessor.OnProcessingChnaged += OnProcessingChanged;
+            _imageProcessor.OnProcessingChanged += OnProcessingChanged;
             _dialogViewModel.OnFinish += UpdateFoldersUI;
         }
 
@@ -214,7 +214,7 @@ namespace TorneRex
 
             if (disposing)
             {
-                _imageProcessor.OnProcessingChnaged -= OnProcessingChanged;
+                _imageProcessor.OnProcessingChanged -= OnProcessingChanged;
                 _dialogViewModel.OnFinish -= UpdateFoldersUI;
                 _globActionsViewModel.Dispose();
             }

@@ -39,11 +39,11 @@ namespace TorneRex
             _navBarViewModel = navBarViewModel;
 
 			_imageProcessor.OnImageProcessedPercentChanged += OnImageProcessed;
-            _imageProcessor.OnProcessingChnaged += OnProcessingChanged;
+            _imageProcessor.OnProcessingChanged += OnProcessingChanged;
 
             _appEventsMediator.OnImageListChanged += ListChanged;
-            _appEventsMediator.OnImageListLoadingChnaged += LoadingChanged;
-            _appEventsMediator.OnSelectedImageChnaged += SelectedChanged;
+            _appEventsMediator.OnImageListLoadingChanged += LoadingChanged;
+            _appEventsMediator.OnSelectedImageChanged += SelectedChanged;
             _photoListService.Images.CollectionChanged += InternalListChanged;
 
 			GoToProcessing = new RelayCommand(GoToProcessingPhoto);
@@ -325,11 +325,11 @@ namespace TorneRex
             if (disposing)
             {
                 _imageProcessor.OnImageProcessedPercentChanged -= OnImageProcessed;
-                _imageProcessor.OnProcessingChnaged -= OnProcessingChanged;
+                _imageProcessor.OnProcessingChanged -= OnProcessingChanged;
 
                 _appEventsMediator.OnImageListChanged -= ListChanged;
-                _appEventsMediator.OnImageListLoadingChnaged -= LoadingChanged;
-                _appEventsMediator.OnSelectedImageChnaged -= SelectedChanged;
+                _appEventsMediator.OnImageListLoadingChanged -= LoadingChanged;
+                _appEventsMediator.OnSelectedImageChanged -= SelectedChanged;
                 _photoListService.Images.CollectionChanged -= InternalListChanged;
 
                 CleanupDebounceTimer();

@@ -70,7 +70,7 @@ public class ImageProcessor
         }
     }
 
-    public event Action OnProcessingChnaged;
+    public event Action OnProcessingChanged;
 
     public bool IsProcessing
     {
@@ -78,7 +78,7 @@ public class ImageProcessor
         private set
         {
             _isProcessing = value;
-            OnProcessingChnaged?.Invoke();
+            OnProcessingChanged?.Invoke();
             OnProcessCanBeCanceled?.Invoke();
         }
     }

@@ -41,10 +41,10 @@ namespace TorneRex
             InitIsExludedBySize();
             InitIsExcludedByName();
             InitColor();
-            _appEventsMediator.OnSelectedImageChnaged += InitIsExludedBySize;
-            _appEventsMediator.OnSelectedImageChnaged += InitIsExcludedByName;
+            _appEventsMediator.OnSelectedImageChanged += InitIsExludedBySize;
+            _appEventsMediator.OnSelectedImageChanged += InitIsExcludedByName;
             _maxSizeSettings.OnUpdated += UpdateLimitSize;
-            _imageProcessor.OnProcessingChnaged += OnProcessingChanged;
+            _imageProcessor.OnProcessingChanged += OnProcessingChanged;
             _globalExcludes.SizeItemsViewModels.CollectionChanged += Images_CollectionChanged;
 
             ChnageGlobalFilter = new RelayCommand(ChnageShowGlobalFilter);
@@ -282,10 +282,10 @@ namespace TorneRex
             }
             if (disposing)
             {
-                _appEventsMediator.OnSelectedImageChnaged -= InitIsExludedBySize;
-                _appEventsMediator.OnSelectedImageChnaged -= InitIsExcludedByName;
+                _appEventsMediator.OnSelectedImageChanged -= InitIsExludedBySize;
+                _appEventsMediator.OnSelectedImageChanged -= InitIsExcludedByName;
                 _maxSizeSettings.OnUpdated -= UpdateLimitSize;
-                _imageProcessor.OnProcessingChnaged -= OnProcessingChanged;
+                _imageProcessor.OnProcessingChanged -= OnProcessingChanged;
                 _globalExcludes.SizeItemsViewModels.CollectionChanged -= Images_CollectionChanged;
 
                 _maxSizeSettings.Dispose();

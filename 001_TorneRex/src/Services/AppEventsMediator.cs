@@ -5,8 +5,8 @@ namespace TorneRex
     class AppEventsMediator
     {
         // Event processing..
-        public event Action? OnImageListLoadingChnaged;
-        public event Action<ImageMeta>? OnSelectedImageChnaged;
+        public event Action? OnImageListLoadingChanged;
+        public event Action<ImageMeta>? OnSelectedImageChanged;
         public event Action? OnImageListChanged;
         public event Action<ImageMeta>? OnFilterStateChangedForSelectedImage;
         public event Action<bool>? OnViewSyncChanged;
@@ -21,16 +21,16 @@ namespace TorneRex
             set 
             { 
                 _isImageListLoading = value; 
-                OnImageListLoadingChnaged?.Invoke(); 
+                OnImageListLoadingChanged?.Invoke(); 
             }
         }
         public void ImageListChanged()
         {
             OnImageListChanged?.Invoke();
         }
-        public void SelectedImageChnaged(ImageMeta image)
+        public void SelectedImageChanged(ImageMeta image)
         {
-            OnSelectedImageChnaged?.Invoke(image);
+            OnSelectedImageChanged?.Invoke(image);
         }
         public void StateChangedForSelectedImage(ImageMeta image)
         {

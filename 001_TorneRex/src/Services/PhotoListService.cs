@@ -51,7 +51,7 @@ namespace TorneRex
         public ImageMeta? SelectedImage
         {
             get => _selectedImage;
-            set { _selectedImage = value; _appEventsMediator.SelectedImageChnaged(value); }
+            set { _selectedImage = value; _appEventsMediator.SelectedImageChanged(value); }
         }
         public async Task UploadNewFilesToStore(string[] paths)
         {

@@ -35,7 +35,7 @@ namespace TorneRex
             Height = $"{size.Height}";
             Width = $"{size.Width}";
 
-            _appEventsMediator.OnSelectedImageChnaged += InitIsExcludedByName;
+            _appEventsMediator.OnSelectedImageChanged += InitIsExcludedByName;
             InitIsExcludedByName();
         }
 
@@ -160,7 +160,7 @@ namespace TorneRex
 
             if (disposing)
             {
-                _appEventsMediator.OnSelectedImageChnaged -= InitIsExcludedByName;
+                _appEventsMediator.OnSelectedImageChanged -= InitIsExcludedByName;
             }
 
             _disposed = true;

@@ -67,10 +67,10 @@ namespace TorneRex
             ShowCloseFilterList = new RelayCommand(ShowCloseFilters);
 
             _settingsFactory.SettingsChanged += PlayStopChanged;
-            _appEventsMediator.OnImageListLoadingChnaged += PlayStopChanged;
-            _appEventsMediator.OnSelectedImageChnaged += OnSelectedChanged;
+            _appEventsMediator.OnImageListLoadingChanged += PlayStopChanged;
+            _appEventsMediator.OnSelectedImageChanged += OnSelectedChanged;
 
-            _imageProcessor.OnProcessingChnaged += PlayStopChanged;
+            _imageProcessor.OnProcessingChanged += PlayStopChanged;
             _imageProcessor.OnProcessCanBeCanceled += PlayStopChanged;
             _imageProcessor.OnProcessCancelRequested += ShowStopWaitingDialog;
             _imageProcessor.OnProcessCanceled += PlayStopChanged;
@@ -333,10 +333,10 @@ namespace TorneRex
             if (disposing)
             {
                 _settingsFactory.SettingsChanged -= PlayStopChanged;
-                _appEventsMediator.OnImageListLoadingChnaged -= PlayStopChanged;
-                _appEventsMediator.OnSelectedImageChnaged -= OnSelectedChanged;
+                _appEventsMediator.OnImageListLoadingChanged -= PlayStopChanged;
+                _appEventsMediator.OnSelectedImageChanged -= OnSelectedChanged;
 
-                _imageProcessor.OnProcessingChnaged -= PlayStopChanged;
+                _imageProcessor.OnProcessingChanged -= PlayStopChanged;
                 _imageProcessor.OnProcessCanBeCanceled -= PlayStopChanged;
                 _imageProcessor.OnProcessCancelRequested -= ShowStopWaitingDialog;
                 _imageProcessor.OnProcessCanceled -= PlayStopChanged;

@@ -19,7 +19,7 @@ namespace TorneRex
             _imagesStore.OnImageMetaLoadPercentChanged += OnMetaPercentChanged;
             _imagesStore.OnImagesFoundedChanges += OnChangesFindPercentChanged;
             _imagesStore.OnImagesSyncPercentChanged += OnSyncPercentChanged;
-            _eventsMediator.OnImageListLoadingChnaged += OnImageListLoadingChanged;
+            _eventsMediator.OnImageListLoadingChanged += OnImageListLoadingChanged;
         }
 
         public bool IsStateLoaded => _eventsMediator.IsImageListLoading;
@@ -65,7 +65,7 @@ namespace TorneRex
                 _imagesStore.OnImageMetaLoadPercentChanged -= OnMetaPercentChanged;
                 _imagesStore.OnImagesFoundedChanges -= OnChangesFindPercentChanged;
                 _imagesStore.OnImagesSyncPercentChanged -= OnSyncPercentChanged;
-                _eventsMediator.OnImageListLoadingChnaged -= OnImageListLoadingChanged;
+                _eventsMediator.OnImageListLoadingChanged -= OnImageListLoadingChanged;
                 _loadingViewModel.Dispose();
             }
 

@@ -24,11 +24,11 @@ namespace TorneRex
             Resync = new RelayCommand(StartResync);
 
             _imageProcessor.OnProcessCanceled += PlayStopChanged;
-            _imageProcessor.OnProcessingChnaged += PlayStopChanged;
+            _imageProcessor.OnProcessingChanged += PlayStopChanged;
             _imageProcessor.OnProcessCanBeCanceled += PlayStopChanged;
             _settingsFactory.SettingsChanged += PlayStopChanged;
-            _appEventsMediator.OnImageListLoadingChnaged += PlayStopChanged;
-            _appEventsMediator.OnSelectedImageChnaged += OnSelectedChanged;
+            _appEventsMediator.OnImageListLoadingChanged += PlayStopChanged;
+            _appEventsMediator.OnSelectedImageChanged += OnSelectedChanged;
 
         }
 
@@ -73,11 +73,11 @@ namespace TorneRex
             if (disposing) {
 
                 _imageProcessor.OnProcessCanceled -= PlayStopChanged;
-                _imageProcessor.OnProcessingChnaged -= PlayStopChanged;
+                _imageProcessor.OnProcessingChanged -= PlayStopChanged;
                 _imageProcessor.OnProcessCanBeCanceled -= PlayStopChanged;
                 _settingsFactory.SettingsChanged -= PlayStopChanged;
-                _appEventsMediator.OnImageListLoadingChnaged -= PlayStopChanged;
-                _appEventsMediator.OnSelectedImageChnaged -= OnSelectedChanged;
+                _appEventsMediator.OnImageListLoadingChanged -= PlayStopChanged;
+                _appEventsMediator.OnSelectedImageChanged -= OnSelectedChanged;
             }
 
             _disposed = true;

@@ -41,7 +41,7 @@ namespace TorneRex
 			_previewStore = previewStore;
 
 			_appEventsMediator.OnImageListChanged += ReloadCurrentImageMetaInfo;
-			_appEventsMediator.OnSelectedImageChnaged += LoadImageMetaInfo;
+			_appEventsMediator.OnSelectedImageChanged += LoadImageMetaInfo;
 			_previewStore.OnPreviewUpdatedAfterProcessing += OnSelectedImageProcessed;
 
 			ChangeSyncedView = new RelayCommand(ChangeIsSyncedView);
@@ -253,7 +253,7 @@ namespace TorneRex
 			if (disposing)
 			{
 				_appEventsMediator.OnImageListChanged -= ReloadCurrentImageMetaInfo;
-				_appEventsMediator.OnSelectedImageChnaged -= LoadImageMetaInfo;
+				_appEventsMediator.OnSelectedImageChanged -= LoadImageMetaInfo;
 				_previewStore.OnPreviewUpdatedAfterProcessing -= OnSelectedImageProcessed;
 
 				_originalImageViewerViewModel.Dispose();

@@ -26,8 +26,8 @@ namespace TorneRex
             FilterDescription = description;
             InitIsExludedBySize();
             InitIsExcludedByName();
-            _appEventsMediator.OnSelectedImageChnaged += InitIsExludedBySize;
-            _appEventsMediator.OnSelectedImageChnaged += InitIsExcludedByName;
+            _appEventsMediator.OnSelectedImageChanged += InitIsExludedBySize;
+            _appEventsMediator.OnSelectedImageChanged += InitIsExcludedByName;
             _sizeListViewModel.SizeItemsViewModels.CollectionChanged += SizeExcludeViewModels_CollectionChanged;
 
             ShowDescription = new RelayCommand(SwitchDescription);
@@ -165,8 +165,8 @@ namespace TorneRex
             }
             if (disposing)
             {
-                _appEventsMediator.OnSelectedImageChnaged -= InitIsExludedBySize;
-                _appEventsMediator.OnSelectedImageChnaged -= InitIsExcludedByName;
+                _appEventsMediator.OnSelectedImageChanged -= InitIsExludedBySize;
+                _appEventsMediator.OnSelectedImageChanged -= InitIsExcludedByName;
                 _sizeListViewModel.SizeItemsViewModels.CollectionChanged -= SizeExcludeViewModels_CollectionChanged;
                 _sizeListViewModel.Dispose();
                 _dataContext.Dispose();
