@@ -69,14 +69,14 @@ namespace TorneRex
                       .Select(img => img.FullPath)
             );
 
-            // (2a) Cancel any removal for items that come back into view.
+            // Cancel any removal for items that come back into view.
             foreach (var p in _pendingImagesRemovals.Intersect(currentPathSet).ToList())
             {
                 _pendingImagesRemovals.Remove(p);
             }
 
-            // (2b) For items in the previous range that are no longer visible,
-            //      if not already pending removal, start the delayed removal now.
+            // For items in the previous range that are no longer visible,
+            // if not already pending removal, start the delayed removal now.
             var oldPathSet = new HashSet<string>(
                 images.Skip(_lastStartIndex)
                       .Take(_lastEndIndex - _lastStartIndex + 1)
@@ -94,7 +94,7 @@ namespace TorneRex
                 }
             }
 
-            // (2c) For all currently visible items, ensure they're loaded (if they're not).
+            // For all currently visible items, ensure they're loaded (if they're not).
             foreach (var imagePath in currentPathSet)
             {
                 var imageItem = images.First(img => img.FullPath == imagePath);
