@@ -14,11 +14,9 @@ namespace TorneRex
         }
         public object Convert(object? value, Type targetType, object parameter, CultureInfo culture)
         {
-            var store = _storeProvider;
-
             if (value is string imagePath)
             {
-                return store.GetPreview(imagePath);
+                return _storeProvider.GetPreview(imagePath);
             }
 
             return null!;

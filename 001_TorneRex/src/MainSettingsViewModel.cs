@@ -85,14 +85,12 @@ namespace TorneRex
             get => _filterSettings.UsePersistenInferenceBgRemove;
             set
             {
-                var val = value;
-
                 if (_filterSettings.UsePersistenInferenceBgRemove && !value)
                 {
                     _imageProcessor.CleanUpBGRemoveSession();
 				}
 
-                _filterSettings.UsePersistenInferenceBgRemove = val;
+                _filterSettings.UsePersistenInferenceBgRemove = value;
                 OnPropertyChanged(nameof(UsePersistenInferenceBgRemove));
             }
         }
@@ -102,14 +100,12 @@ namespace TorneRex
 			get => _filterSettings.UsePersistenInferenceEnchance;
 			set
 			{
-                var val = value;
-
 				if (_filterSettings.UsePersistenInferenceEnchance && !value)
 				{
 					_imageProcessor.CleanUpEnchanceSession();
 				}
 
-				_filterSettings.UsePersistenInferenceEnchance = val;
+				_filterSettings.UsePersistenInferenceEnchance = value;
 				OnPropertyChanged(nameof(UsePersistenInferenceEnchance));
 			}
 		}
@@ -119,14 +115,12 @@ namespace TorneRex
             get => _filterSettings.UsePersistenInferenceAutoColorCorrection;
             set
             {
-                var val = value;
-
 				if (_filterSettings.UsePersistenInferenceAutoColorCorrection && !value)
 				{
 					_imageProcessor.CleanUpAutocolorSession();
 				}
 
-				_filterSettings.UsePersistenInferenceAutoColorCorrection = val;
+				_filterSettings.UsePersistenInferenceAutoColorCorrection = value;
                 OnPropertyChanged(nameof(UsePersistantInferenceColorCorrection));
             }
         }

@@ -23,7 +23,7 @@ namespace TorneRex
 
 			var sign = result > 0 && showSign ? "+" : "";
 
-			return sign + (Math.Sign(byteCount) * num).ToString() + " " + suf[place];
+			return sign + result.ToString() + " " + suf[place];
 		}
 
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)

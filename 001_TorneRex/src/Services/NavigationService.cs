@@ -19,7 +19,7 @@ namespace TorneRex
         public void Navigate<TViewModel>(UserControl attachedView) 
             where TViewModel : BaseViewModel
         {
-            TViewModel? viewModel = _services.GetRequiredService<TViewModel>() as TViewModel;
+            TViewModel? viewModel = _services.GetRequiredService<TViewModel>();
             if (viewModel is not null)
             {
                 _navigationStore.SetCurrentMainView(viewModel, attachedView);
