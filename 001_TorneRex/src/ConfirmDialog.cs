@@ -7,7 +7,7 @@ namespace TorneRex
 {
     public static class ConfirmDialog
     {
-        public static void OpenMassangeBox(
+        public static void OpenMessageBox(
             Action? action,
             string message,
             string title,
@@ -29,16 +29,13 @@ namespace TorneRex
                 Title = title,
                 Content = contentTextBlock
             };
-            RoutedEventHandler leftBtnHandler = null;
-            RoutedEventHandler rightBtnHandler = null;
-
-            leftBtnHandler = (_, _) =>
+            RoutedEventHandler leftBtnHandler = (_, _) =>
             {
                 action?.Invoke();
                 messageBox.Close();
             };
 
-            rightBtnHandler = (_, _) =>
+            RoutedEventHandler rightBtnHandler = (_, _) =>
             {
                 messageBox.Close();
             };

@@ -52,7 +52,7 @@ namespace TorneRex
             _settings.BackupFolder = path;
         }
 
-        public (bool, bool, bool) ValidateFolders()
+        public (bool isBackupFolderValid, bool isImagesFolderValid, bool isSameFolder) ValidateFolders()
         {
             var isBackupFolderValid = CheckFolder(_settings.BackupFolder);
 

@@ -290,11 +290,11 @@ namespace TorneRex
 
             if (!IsProcessing) return;
 
-            var selImagemImage = _photoListService.Images.FirstOrDefault(i => i.IsProcessingNow);
+            var processingImage = _photoListService.Images.FirstOrDefault(i => i.IsProcessingNow);
 
-            if (selImagemImage == null) return;
+            if (processingImage == null) return;
 
-            _photoListService.SelectedImage = selImagemImage;
+            _photoListService.SelectedImage = processingImage;
 
 		}
 

@@ -91,13 +91,13 @@ namespace TorneRex
                 // 5 = Rotate 90° CCW / Vertical Flip
                 // (WPF combination: flip vertical (1, -1), then rotate 90 degrees clockwise)
                 case 5:
-                    TransformGroup group5 = new();
-                    group5.Children = new TransformCollection()
+                    TransformGroup flipAndRotate90 = new();
+                    flipAndRotate90.Children = new TransformCollection()
                     {
                         new ScaleTransform(1, -1),
                         new RotateTransform(90)
                     };
-                    return group5;
+                    return flipAndRotate90;
 
                 // 6 = Rotate 90 degrees Clockwise (Most common for phone portrait photos)
                 case 6:
@@ -106,13 +106,13 @@ namespace TorneRex
                 // 7 = Rotate 270° CCW / Vertical Flip
                 // (WPF combination: flip vertical (1, -1), then rotate 270 degrees clockwise)
                 case 7:
-                    TransformGroup group7 = new();
-                    group7.Children = new TransformCollection()
+                    TransformGroup flipAndRotate270 = new();
+                    flipAndRotate270.Children = new TransformCollection()
                     {
                         new ScaleTransform(1, -1),
                         new RotateTransform(270)
                     };
-                    return group7;
+                    return flipAndRotate270;
 
                 // 8 = Rotate 270 degrees Clockwise
                 case 8:

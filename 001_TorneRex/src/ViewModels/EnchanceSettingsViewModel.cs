@@ -16,7 +16,7 @@ namespace TorneRex
             _imageProcessor = imageProcessor;
         }
 
-        public List<Option> EnchanceModels => EnchanceOptions.EnchaceModels;
+        public List<Option> EnchanceModels => EnchanceOptions.EnchanceModels;
 
         public Option Selected
         {

@@ -26,7 +26,7 @@ namespace TorneRex
             _photoListService = photoListService;
 
             _imagesStore.OnCriticalStateActions += OnCriticalAction;
-            _imagesStore.OnPotentialEmptyLists += OnPotetialEmptyList;
+            _imagesStore.OnPotentialEmptyLists += OnPotentialEmptyList;
             UnsafeRestore = new AsyncRelayCommand(MakeRestore);
             UnsafeSync = new AsyncRelayCommand(MakeUnsafeSync);
         }
@@ -83,7 +83,7 @@ namespace TorneRex
             UpdateStates();
         }
 
-        private void OnPotetialEmptyList()
+        private void OnPotentialEmptyList()
         {
             IsPotentialEmptyPrevList = _imagesStore.PotentialEmptyPrevList;
             IsPotentialEmptyCurrentList = _imagesStore.PotentialEmptyCurrentList;
@@ -132,7 +132,7 @@ namespace TorneRex
             if (disposing)
             {
                 _imagesStore.OnCriticalStateActions -= OnCriticalAction;
-                _imagesStore.OnPotentialEmptyLists -= OnPotetialEmptyList;
+                _imagesStore.OnPotentialEmptyLists -= OnPotentialEmptyList;
             }
 
             _disposed = true;

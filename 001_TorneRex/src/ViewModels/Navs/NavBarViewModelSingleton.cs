@@ -61,7 +61,7 @@ namespace TorneRex
             NavToSettings = new RelayCommand(NavigateToSettings);
             ProcessCurrent = new AsyncRelayCommand(ProcessAllImages);
             ProcessSingle = new AsyncRelayCommand(ProcessSingleImage);
-            CancleCurrent = new RelayCommand(StartCancelDialog);
+            CancelCurrent = new RelayCommand(StartCancelDialog);
             MarkSelectedToReprocess = new RelayCommand(MarkUnmarkSelectedToReprocess);
             ShowClosePhotoList = new RelayCommand(ShowClosePhotos);
             ShowCloseFilterList = new RelayCommand(ShowCloseFilters);
@@ -89,7 +89,7 @@ namespace TorneRex
 
         public ICommand ProcessCurrent { get; }
 
-        public ICommand CancleCurrent { get; }
+        public ICommand CancelCurrent { get; }
 
         public ICommand MarkSelectedToReprocess { get; }
 

@@ -5,18 +5,18 @@ namespace TorneRex
 {
     internal static class BackgroundModelsOptions
     {
-        public static readonly List<Option> EnchaceModels = new List<Option>
+        public static readonly List<Option> BgModels = new List<Option>
         {
             new Option (Properties.Resources.BgModelGeneric, (int)MetaCollect.BgRemoveModel.generic),
             new Option (Properties.Resources.BgModelHuman, (int)MetaCollect.BgRemoveModel.human),
             new Option (Properties.Resources.BgModelQuality, (int)MetaCollect.BgRemoveModel.quality),
         };
 
-        public static Option GetFirst() => EnchaceModels[0];
+        public static Option GetFirst() => BgModels[0];
 
         public static Option Find(MetaCollect.BgRemoveModel option)
         {
-            var setOption = EnchaceModels.FirstOrDefault(x => x.Value == (int)option);
+            var setOption = BgModels.FirstOrDefault(x => x.Value == (int)option);
 
             if (setOption == null)
             {
@@ -174,18 +174,18 @@ namespace TorneRex
 
     internal static class EnchanceOptions
     {
-        public static readonly List<Option> EnchaceModels = new List<Option>
+        public static readonly List<Option> EnchanceModels = new List<Option>
         {
             new Option (TorneRex.Properties.Resources.EnchanceFast, (int)MetaCollect.EnchanceModelTypes.fast),
             new Option (TorneRex.Properties.Resources.EnchanceQuality, (int)MetaCollect.EnchanceModelTypes.quality),
             new Option (TorneRex.Properties.Resources.EnchanceSuperFast, (int)MetaCollect.EnchanceModelTypes.superFast),
         };
 
-        public static Option GetFirst() => EnchaceModels[0];
+        public static Option GetFirst() => EnchanceModels[0];
 
         public static Option Find(MetaCollect.EnchanceModelTypes option)
         {
-            var setOption = EnchaceModels.FirstOrDefault(x => x.Value == (int)option);
+            var setOption = EnchanceModels.FirstOrDefault(x => x.Value == (int)option);
 
             if (setOption == null)
             {

@@ -40,7 +40,7 @@ namespace TorneRex
 
         public ICommand GetFolder { get; }
 
-        public LoadingViewModel MetaCollectViewModel => _loadingViewModel;
+        public LoadingViewModel LoadingViewModel => _loadingViewModel;
 
         public string ImagesBackupFolder => _settings.BackupFolder;
         public string ImagesFolder => _settings.ImagesFolder;
@@ -117,14 +117,11 @@ namespace TorneRex
 
         private void ValidateFolders()
         {
-            (bool, bool, bool) isValidFolders = _folderSettings.ValidateFolders();
-            bool isValidBackupFolder = isValidFolders.Item1;
-            bool isValidImageFolder = isValidFolders.Item2;
-            bool isValidFoldersGroup = isValidFolders.Item3;
+            var (isValidBackupFolder, isValidImageFolder, isSameFolder) = _folderSettings.ValidateFolders();
 
             SetError(nameof(ImagesBackupFolder), isValidBackupFolder ? null : Resources.NoBackupFolder);
             SetError(nameof(ImagesFolder), isValidImageFolder ? null : Resources.NoImagesFolder);
-            if (isValidFoldersGroup)
+            if (isSameFolder)
                 SetError(nameof(ImagesBackupFolder), Resources.SameFolder);
         }
 

@@ -39,12 +39,12 @@ namespace TorneRex
         public bool IsCanReprocess => !_imageProcessor.IsProcessing;
 
         private void StartReprocess() {
-            ConfirmDialog.OpenMassangeBox(OnReprocessAccepted, Properties.Resources.ReprocessDecriptionFull, Properties.Resources.MarkAllReprocess);
+            ConfirmDialog.OpenMessageBox(OnReprocessAccepted, Properties.Resources.ReprocessDecriptionFull, Properties.Resources.MarkAllReprocess);
             
         }
 
         private void StartResync() {
-            ConfirmDialog.OpenMassangeBox(OnResync, Properties.Resources.SyncNowDescription, Properties.Resources.SyncNow);
+            ConfirmDialog.OpenMessageBox(OnResync, Properties.Resources.SyncNowDescription, Properties.Resources.SyncNow);
         }
 
         private void OnReprocessAccepted() {

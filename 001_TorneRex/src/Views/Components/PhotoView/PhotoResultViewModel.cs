@@ -109,14 +109,14 @@ namespace TorneRex
 		public ImageViewerViewModel OriginalImageViewerViewModel { get => _originalImageViewerViewModel; }
 		public ImageViewerViewModel ProcessedImageViewerViewModel { get => _processedImageViewerViewModel; }
 
-		private void OnSelectedImageProcessed(string? prprocessedImagePath)
+		private void OnSelectedImageProcessed(string? processedImagePath)
 		{
 			var selectedImage = _photoListService.SelectedImage;
 			if (selectedImage is null)
 			{
 				return;
 			}
-			if(selectedImage.FullPath != prprocessedImagePath)
+			if(selectedImage.FullPath != processedImagePath)
 			{
 				return;
 			}

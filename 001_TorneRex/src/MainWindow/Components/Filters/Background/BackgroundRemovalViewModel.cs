@@ -17,7 +17,7 @@ namespace TorneRex
             InitColor();
         }
 
-        public List<Option> BgModels => BackgroundModelsOptions.EnchaceModels;
+        public List<Option> BgModels => BackgroundModelsOptions.BgModels;
         public List<Option> PlaceOptions => BackgroundPlacePosition.PlaceOptions;
         public List<Option> ShadowOptions => BackgroundShadowOptions.ShadowTypes;
 
@@ -47,7 +47,7 @@ namespace TorneRex
             }
         }
 
-        public bool IsShowPaddings => PlaceCuttedObject.Value == 1;
+        public bool IsShowPaddings => PlaceCuttedObject.Value == (int)CutoutPostProcess.Center;
 
         public int HorizontalPaddings
         {
@@ -59,13 +59,13 @@ namespace TorneRex
             }
         }
 
-        public int VerticalPaddingsPaddings
+        public int VerticalPaddings
         {
             get => _settings.SidePercentPadding.Vertical;
             set
             {
                 _settings.SidePercentPadding.Vertical = value;
-                OnPropertyChanged(nameof(VerticalPaddingsPaddings));
+                OnPropertyChanged(nameof(VerticalPaddings));
             }
         }
 
@@ -89,7 +89,7 @@ namespace TorneRex
             }
         }
 
-        public bool ShowShadowControls => SelectedShadowType.Value == 0;
+        public bool ShowShadowControls => SelectedShadowType.Value == (int)ShadowType.Generic;
 
         public Option SelectedShadowType
         {

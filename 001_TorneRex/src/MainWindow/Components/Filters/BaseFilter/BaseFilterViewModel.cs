@@ -14,7 +14,7 @@ namespace TorneRex
         private readonly SizeListViewModel _sizeListViewModel;
         private readonly BaseViewModel _dataContext;
 
-        public BaseFilterViewModel(FilterSettingsBase filterSettings, string iconName, string filerName, string description, BaseViewModel dataContext, PhotoListService photoListService, AppEventsMediator appEventsMediator)
+        public BaseFilterViewModel(FilterSettingsBase filterSettings, string iconName, string filterName, string description, BaseViewModel dataContext, PhotoListService photoListService, AppEventsMediator appEventsMediator)
         {
             _photoListService = photoListService;
             _appEventsMediator = appEventsMediator;
@@ -22,7 +22,7 @@ namespace TorneRex
             _sizeListViewModel = new SizeListViewModel(_filterSettings.Exludes, _photoListService, _appEventsMediator);
             _dataContext = dataContext;
             IconName = iconName;
-            FilterName = filerName;
+            FilterName = filterName;
             FilterDescription = description;
             InitIsExludedBySize();
             InitIsExcludedByName();
@@ -42,13 +42,13 @@ namespace TorneRex
 
         public BaseViewModel ContentDataContext => _dataContext;
         public SizeListViewModel SizeExludesViewModel => _sizeListViewModel;
-        public bool IsEanbled
+        public bool IsEnabled
         {
             get => _filterSettings.Enabled;
             set
             {
                 _filterSettings.Enabled = value;
-                OnPropertyChanged(nameof(IsEanbled));
+                OnPropertyChanged(nameof(IsEnabled));
                 OnPropertyChanged(nameof(IsShowCurrentExludedByName));
             }
         }

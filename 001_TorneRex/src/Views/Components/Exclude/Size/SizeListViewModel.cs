@@ -163,9 +163,9 @@ namespace TorneRex
         }
 
 
-        public ExcludeSize CreateNewSize(ExcludeSize imageMeta) {
-            var updatate = JsonConvert.SerializeObject(imageMeta);
-            return JsonConvert.DeserializeObject<ExcludeSize>(updatate);
+        public ExcludeSize CreateNewSize(ExcludeSize size) {
+            var serializedSize = JsonConvert.SerializeObject(size);
+            return JsonConvert.DeserializeObject<ExcludeSize>(serializedSize);
         }
 
         private bool _disposed;

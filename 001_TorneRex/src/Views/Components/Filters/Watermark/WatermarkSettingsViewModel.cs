@@ -34,7 +34,6 @@ namespace TorneRex
                 OnPropertyChanged(nameof(Selected));
             }
         }
-        public string WhaterMarkPath => _watermarkSettings.Path;
         public bool IsShowWatermarkPreview => !string.IsNullOrEmpty(_watermarkSettings.Path);
         public double Opacity {
             get => _watermarkSettings.Opacity;
@@ -70,7 +69,6 @@ namespace TorneRex
             OnPropertyChanged(nameof(WatermarkPath));
             OnPropertyChanged(nameof(IsSelected));
             OnPropertyChanged(nameof(NotSelectedMessage));
-            OnPropertyChanged(nameof(WhaterMarkPath));
             OnPropertyChanged(nameof(IsShowWatermarkPreview));
         }
 
