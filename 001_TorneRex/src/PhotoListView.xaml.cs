@@ -71,11 +71,11 @@ namespace TorneRex
 
         private int GetFirstVisibleIndex(ListBox listBox)
         {
-            var itemsPresenter = listBox.ItemContainerGenerator;
+            var containerGenerator = listBox.ItemContainerGenerator;
 
             for (int i = 0; i < listBox.Items.Count; i++)
             {
-                if (itemsPresenter.ContainerFromIndex(i) is FrameworkElement container)
+                if (containerGenerator.ContainerFromIndex(i) is FrameworkElement container)
                 {
                     var itemPosition = container.TransformToVisual(listBox).Transform(new Point(0, 0)).Y;
 
@@ -89,11 +89,11 @@ namespace TorneRex
 
         private int GetLastVisibleIndex(ListBox listBox)
         {
-            var itemsPresenter = listBox.ItemContainerGenerator;
+            var containerGenerator = listBox.ItemContainerGenerator;
 
             for (int i = listBox.Items.Count - 1; i >= 0; i--)
             {
-                if (itemsPresenter.ContainerFromIndex(i) is FrameworkElement container)
+                if (containerGenerator.ContainerFromIndex(i) is FrameworkElement container)
                 {
                     var itemPosition = container.TransformToVisual(listBox).Transform(new Point(0, 0)).Y;
 

@@ -45,19 +45,19 @@ namespace TorneRex
             _appEventsMediator.OnSelectedImageChanged += InitIsExcludedByName;
             _maxSizeSettings.OnUpdated += UpdateLimitSize;
             _imageProcessor.OnProcessingChanged += OnProcessingChanged;
-            _globalExcludes.SizeItemsViewModels.CollectionChanged += Images_CollectionChanged;
+            _globalExcludes.SizeItemsViewModels.CollectionChanged += SizeExcludeViewModels_CollectionChanged;
 
-            ChnageGlobalFilter = new RelayCommand(ChnageShowGlobalFilter);
+            ChangeGlobalFilter = new RelayCommand(ChangeShowGlobalFilter);
             EnchanceFilterViewModel = new BaseFilterViewModel(filterSettings.Enchance, "SlideSize24", Resources.EnchanceFilter, Resources.EnchanceLargeDescription, new EnchanceSettingsViewModel(filterSettings.Enchance, imageProcessor), photoListService, appEventsMediator);
             BackgroundRemovalViewModel = new BaseFilterViewModel(filterSettings.BackgroundRemoval, "VideoBackgroundEffect24", Resources.BakgroundRemoveFilter, Resources.BackgroundRemoveDescription, new BackgroundRemovalViewModel(filterSettings.BackgroundRemoval, imageProcessor), photoListService, appEventsMediator);
-            ReframeFilterlViewModel = new BaseFilterViewModel(filterSettings.Reframe, "Filmstrip24", Resources.ReframeSettings, Resources.ReframeSettingsDescription, new ReframeSettingsViewModel(filterSettings.Reframe), photoListService, appEventsMediator);
-            ColorCorrectionFilterlViewModel = new BaseFilterViewModel(filterSettings.ColorCorrection, "Color24", Resources.ColorCorrection, Resources.ColorCorrectionDescription, new ColorCorrectionViewModel(filterSettings.ColorCorrection, filterSettings), photoListService, appEventsMediator);
+            ReframeFilterViewModel = new BaseFilterViewModel(filterSettings.Reframe, "Filmstrip24", Resources.ReframeSettings, Resources.ReframeSettingsDescription, new ReframeSettingsViewModel(filterSettings.Reframe), photoListService, appEventsMediator);
+            ColorCorrectionFilterViewModel = new BaseFilterViewModel(filterSettings.ColorCorrection, "Color24", Resources.ColorCorrection, Resources.ColorCorrectionDescription, new ColorCorrectionViewModel(filterSettings.ColorCorrection, filterSettings), photoListService, appEventsMediator);
             SharpFilterViewModel = new BaseFilterViewModel(filterSettings.Sharp, "Blur24", Resources.SharpFilter, Resources.SharpDescription, new SharpViewModel(filterSettings.Sharp),photoListService, appEventsMediator);
             WatermarkFilterViewModel = new BaseFilterViewModel(filterSettings.Watermark, "Bookmark24", Resources.WatermarkFilter, Resources.WatermarkFilterDescription, new WatermarkSettingsViewModel(filterSettings.Watermark, imageHelper), photoListService, appEventsMediator);
-            QunatizeFilterViewModel = new BaseFilterViewModel(filterSettings.Quantize, "AppFolder24", Resources.QuantizeFilter, Resources.QuantizeFilterDescription, new QuantizeSettingsViewModel(filterSettings.Quantize), photoListService, appEventsMediator);
+            QuantizeFilterViewModel = new BaseFilterViewModel(filterSettings.Quantize, "AppFolder24", Resources.QuantizeFilter, Resources.QuantizeFilterDescription, new QuantizeSettingsViewModel(filterSettings.Quantize), photoListService, appEventsMediator);
         }
 
-        public ICommand ChnageGlobalFilter { get; }
+        public ICommand ChangeGlobalFilter { get; }
 
         ///////////////////////////////////////////////////////////////////////////////////////////////
         ///
@@ -66,7 +66,7 @@ namespace TorneRex
         public ICommand ProcessSingleOnEnter => _navBarViewModel.ProcessSingle;
         public bool ShowGlobalFilter => Settings.Default.ShowGlobalFilter;
 
-        private void ChnageShowGlobalFilter()
+        private void ChangeShowGlobalFilter()
         {
             Settings.Default.ShowGlobalFilter = !Settings.Default.ShowGlobalFilter;
             Settings.Default.Save();
@@ -76,12 +76,12 @@ namespace TorneRex
 
         public BaseFilterViewModel EnchanceFilterViewModel { get; private set; }
         public BaseFilterViewModel BackgroundRemovalViewModel { get; private set; }
-        public BaseFilterViewModel ReframeFilterlViewModel { get; private set; }
-        public BaseFilterViewModel ColorCorrectionFilterlViewModel { get; private set; }
+        public BaseFilterViewModel ReframeFilterViewModel { get; private set; }
+        public BaseFilterViewModel ColorCorrectionFilterViewModel { get; private set; }
 
         public BaseFilterViewModel SharpFilterViewModel { get; private set; }
         public BaseFilterViewModel WatermarkFilterViewModel { get; private set; }
-        public BaseFilterViewModel QunatizeFilterViewModel { get; private set; }
+        public BaseFilterViewModel QuantizeFilterViewModel { get; private set; }
 
         public SizeExcludeFormViewModel SizeLimitViewModel => _maxSizeSettings;
         public SizeListViewModel GlobalSizeExludes => _globalExcludes;
@@ -97,7 +97,7 @@ namespace TorneRex
             }
         }
 
-        public int ComperssionThresholdLevelKb
+        public int CompressionThresholdLevelKb
         {
             get { return _filterSettings.CompressionThresholdKb; }
             set
@@ -107,13 +107,13 @@ namespace TorneRex
             }
         }
 
-        public bool UsePngQunat
+        public bool UsePngQuant
         {
             get { return _filterSettings.UsePNGQuant; }
             set
             {
                 _filterSettings.UsePNGQuant = value;
-                OnPropertyChanged(nameof(UsePngQunat));
+                OnPropertyChanged(nameof(UsePngQuant));
             }
         }
 
@@ -151,8 +151,8 @@ namespace TorneRex
 
         private void UpdateLimitSize(ExcludeSize size)
         {
-            _filterSettings.WidthLimit = size!.Width;
-            _filterSettings.HeightLimit = size!.Height;
+            _filterSettings.WidthLimit = size.Width;
+            _filterSettings.HeightLimit = size.Height;
         }
 
         private void OnProcessingChanged()
@@ -184,7 +184,7 @@ namespace TorneRex
             IsCurrentExludedBySize = BaseFilter.CheckIsExludedBySize(_photoListService.SelectedImage, _filterSettings.GlobalExcludes);
         }
 
-        private async void Images_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
+        private async void SizeExcludeViewModels_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
         {
             await Task.Delay(300);
             InitIsExludedBySize();
@@ -260,8 +260,8 @@ namespace TorneRex
 
         private void InitColor()
         {
-            var colorRBG = _filterSettings.BackgroundRemoval.FillColor;
-            _color = Color.FromRgb(colorRBG.Red, colorRBG.Green, colorRBG.Blue);
+            var colorRGB = _filterSettings.BackgroundRemoval.FillColor;
+            _color = Color.FromRgb(colorRGB.Red, colorRGB.Green, colorRGB.Blue);
         }
 
         private void UpdateColor(System.Windows.Media.Color color)
@@ -286,17 +286,17 @@ namespace TorneRex
                 _appEventsMediator.OnSelectedImageChanged -= InitIsExcludedByName;
                 _maxSizeSettings.OnUpdated -= UpdateLimitSize;
                 _imageProcessor.OnProcessingChanged -= OnProcessingChanged;
-                _globalExcludes.SizeItemsViewModels.CollectionChanged -= Images_CollectionChanged;
+                _globalExcludes.SizeItemsViewModels.CollectionChanged -= SizeExcludeViewModels_CollectionChanged;
 
                 _maxSizeSettings.Dispose();
                 _globalExcludes.Dispose();
                 EnchanceFilterViewModel.Dispose();
                 BackgroundRemovalViewModel.Dispose();
-                ReframeFilterlViewModel.Dispose();
-                ColorCorrectionFilterlViewModel.Dispose();
+                ReframeFilterViewModel.Dispose();
+                ColorCorrectionFilterViewModel.Dispose();
                 SharpFilterViewModel.Dispose();
                 WatermarkFilterViewModel.Dispose();
-                QunatizeFilterViewModel.Dispose();
+                QuantizeFilterViewModel.Dispose();
             }
             _disposed = true;
             base.Dispose(disposing);

@@ -8,7 +8,7 @@ namespace TorneRex
 {
     public partial class ImageViewer : UserControl
     {
-        public event Action ImageTransfomed;
+        public event Action ImageTransformed;
         public bool IsSyncedView => TorneRex.Properties.Settings.Default.SyncedImageView;
 
         private static double currentZoomLevelGlobal = 1;
@@ -120,7 +120,7 @@ namespace TorneRex
                 SetCurrentMatrix(m);
                 imageMatrix.Matrix = GetCurrentTransformMatrix();
                 SetCurrentLastTranslatePosition(position);
-                ImageTransfomed?.Invoke();
+                ImageTransformed?.Invoke();
             }
         }
 
@@ -142,13 +142,12 @@ namespace TorneRex
             {
                 Zoom(false, e);
             }
-            ImageTransfomed?.Invoke();
+            ImageTransformed?.Invoke();
         }
 
         private void Zoom(bool zoomIn = true, MouseWheelEventArgs e = null)
         {
-            double scaleRatio; 
-            scaleRatio = zoomIn ? 1.2 : 0.8;
+            double scaleRatio = zoomIn ? 1.2 : 0.8;
 
             SetCurrentTransform(Transforms.Scale);
 

@@ -13,13 +13,13 @@ namespace TorneRex
 
 			_mediator = App.Services.GetRequiredService<AppEventsMediator>();
 
-			originalImage.ImageTransfomed += processedImage.UpdateCurrentViewByMatrix;
-			processedImage.ImageTransfomed += originalImage.UpdateCurrentViewByMatrix;
+			originalImage.ImageTransformed += processedImage.UpdateCurrentViewByMatrix;
+			processedImage.ImageTransformed += originalImage.UpdateCurrentViewByMatrix;
 
-			_mediator.OnViewSyncChanged += ContiniueFromLastPositions;
+			_mediator.OnViewSyncChanged += ContinueFromLastPositions;
 		}
 
-		private void ContiniueFromLastPositions(bool isSynced)
+		private void ContinueFromLastPositions(bool isSynced)
 		{
 			if (isSynced)
 			{

@@ -157,8 +157,8 @@ namespace TorneRex
 
         private void InitColor()
         {
-            var colorRBG = _settings.ShdadowColorSettings.ShadowColor;
-            _shadowColor = Color.FromRgb(colorRBG.Red, colorRBG.Green, colorRBG.Blue);
+            var colorRGB = _settings.ShdadowColorSettings.ShadowColor;
+            _shadowColor = Color.FromRgb(colorRGB.Red, colorRGB.Green, colorRGB.Blue);
         }
 
         private void UpdateColor(System.Windows.Media.Color color)
