@@ -175,14 +175,14 @@ namespace MetaCollect
             var photos = new ObservableCollection<ImageMeta>();
             var dict = new Dictionary<string, ImageMeta>();
 
-            if (!File.Exists(Settings.LastPhotoSate))
+            if (!File.Exists(Settings.LastPhotoState))
             {
                 await SavePreviousPhotosAsync();
                 return (photos, dict);
             }
             try
             {
-                string jsonString = await File.ReadAllTextAsync(Settings.LastPhotoSate);
+                string jsonString = await File.ReadAllTextAsync(Settings.LastPhotoState);
                 var loadedPhotos = JsonConvert.DeserializeObject<ObservableCollection<ImageMeta>>(jsonString);
                 if (loadedPhotos != null)
                 {
@@ -214,15 +214,15 @@ namespace MetaCollect
         /// <returns>Whenever the save operation is successful</returns>
         public async Task<bool> SavePreviousPhotosAsync()
         {
-            string tempPhotos = FileOperations.CreateTempFilePath(Settings.LastPhotoSate);
+            string tempPhotos = FileOperations.CreateTempFilePath(Settings.LastPhotoState);
             try
             {
                 string jsonContent = JsonConvert.SerializeObject(PreviousImages);
                 await File.WriteAllTextAsync(tempPhotos, jsonContent);
-                if (File.Exists(Settings.LastPhotoSate))
-                    File.Replace(tempPhotos, Settings.LastPhotoSate, null);
+                if (File.Exists(Settings.LastPhotoState))
+                    File.Replace(tempPhotos, Settings.LastPhotoState, null);
                 else
-                    File.Move(tempPhotos, Settings.LastPhotoSate);
+                    File.Move(tempPhotos, Settings.LastPhotoState);
                 return true;
             }
             catch(Exception ex)

@@ -37,8 +37,8 @@ await settingsFactory.SaveSettingsAsync(settings);
 await imagesStore.LoadCurrentAndPreviousPhotosAsync(false);
 await imagesStore.SyncChangesAsync(false);
 string? stopReason =
-    imagesStore.CriticalStateLoadError ? "не вдалося прочитати стан фото " + Settings.LastPhotoSate
-    : imagesStore.CriticalStateSaveError ? "не вдалося зберегти стан фото " + Settings.LastPhotoSate
+    imagesStore.CriticalStateLoadError ? "не вдалося прочитати стан фото " + Settings.LastPhotoState
+    : imagesStore.CriticalStateSaveError ? "не вдалося зберегти стан фото " + Settings.LastPhotoState
     : imagesStore.PotentialEmptyCurrentList ? "тека з фото порожня, хоча бекап уже створено: " + settings.ImagesFolder
     : imagesStore.PotentialEmptyPrevList ? "попередній стан фото порожній або його файлів немає в бекапі " + settings.BackupFolder
     : null;

@@ -14,7 +14,7 @@ public class StoreTests
         await library.LoadAndSyncAsync();
 
         Assert.Equal(["a.jpg", "b.png", "c.jpg"], Directory.GetFiles(library.Settings.BackupFolder).Select(Path.GetFileName).Order());
-        Assert.Equal(3, JsonConvert.DeserializeObject<List<ImageMeta>>(File.ReadAllText(Settings.LastPhotoSate))!.Count);
+        Assert.Equal(3, JsonConvert.DeserializeObject<List<ImageMeta>>(File.ReadAllText(Settings.LastPhotoState))!.Count);
 
         // the next start: c.jpg changed, b.png deleted, d.png added
         Draw.Photo(library.ImagePath("c.jpg"), 120, 90);
@@ -49,7 +49,7 @@ public class StoreTests
         Assert.Empty(again);
         Assert.True(File.Exists(library.ImagePath("new.png")));
         Assert.True(File.Exists(library.BackupPath("new.png")));
-        Assert.Contains("new.png", File.ReadAllText(Settings.LastPhotoSate));
+        Assert.Contains("new.png", File.ReadAllText(Settings.LastPhotoState));
     }
 
     [Fact]
@@ -87,7 +87,7 @@ public class StoreTests
         await library.LoadAndSyncAsync();
         Draw.Photo(library.ImagePath("processed.jpg"), 100, 100);
         Draw.Photo(library.ImagePath("new.jpg"));
-        File.WriteAllText(Settings.LastPhotoSate, "{ not json");
+        File.WriteAllText(Settings.LastPhotoState, "{ not json");
 
         library.Restart();
         await library.Store.LoadCurrentAndPreviousPhotosAsync();
@@ -104,7 +104,7 @@ public class StoreTests
         Assert.NotNull(library.Photo("processed.jpg").LastProcessed);
         Assert.Equal(library.Photo("processed.jpg").Meta.ProcessedImageHash,
             await library.ImageHelper.ImageLoadersSavers.GetImageHashAsync(library.ImagePath("processed.jpg")));
-        Assert.Equal(2, JsonConvert.DeserializeObject<List<ImageMeta>>(File.ReadAllText(Settings.LastPhotoSate))!.Count);
+        Assert.Equal(2, JsonConvert.DeserializeObject<List<ImageMeta>>(File.ReadAllText(Settings.LastPhotoState))!.Count);
     }
 
     [Fact]
@@ -114,7 +114,7 @@ public class StoreTests
         Draw.Photo(library.ImagePath("a.jpg"));
         await library.LoadAndSyncAsync();
         Draw.Photo(library.ImagePath("new.jpg"));
-        File.WriteAllText(Settings.LastPhotoSate, "{ not json");
+        File.WriteAllText(Settings.LastPhotoState, "{ not json");
         library.Restart();
         await library.Store.LoadCurrentAndPreviousPhotosAsync();
 
@@ -123,7 +123,7 @@ public class StoreTests
 
         Assert.False(library.Store.IsAnyLoadError);
         Assert.True(File.Exists(library.BackupPath("new.jpg")));
-        Assert.Equal(2, JsonConvert.DeserializeObject<List<ImageMeta>>(File.ReadAllText(Settings.LastPhotoSate))!.Count);
+        Assert.Equal(2, JsonConvert.DeserializeObject<List<ImageMeta>>(File.ReadAllText(Settings.LastPhotoState))!.Count);
     }
 
     [Fact]

@@ -25,9 +25,9 @@ public class FileOperations
 
         if (File.Exists(imagePath))
         {
-            var currentfFile = GetCurrentImageFile(imagePath);
-            SafeFileCopy(imagePath, currentfFile);
-            return currentfFile;
+            var currentFile = GetCurrentImageFile(imagePath);
+            SafeFileCopy(imagePath, currentFile);
+            return currentFile;
         }
 
         return null;

@@ -15,7 +15,7 @@ namespace MetaCollect
         private readonly ImageHelper _imageHelper;
         private readonly IAppLogger _appLoger;
         private readonly FileOperations _fileOperations;
-        private InferenceSession? _persistantInference;
+        private InferenceSession? _persistentInference;
 
         public BackgroundRemove(FileOperations fileOperations, FilterSettings filterSettings, ImageHelper imageHelper, IAppLogger appLoger)
              : base(FiltersTypes.aiBgRemove, fileOperations, filterSettings, imageHelper, appLoger)
@@ -36,10 +36,10 @@ namespace MetaCollect
         }
         public void ReleaseInferenceSession()
         {
-            if (_persistantInference != null)
+            if (_persistentInference != null)
             {
-                _persistantInference.Dispose();
-                _persistantInference = null;
+                _persistentInference.Dispose();
+                _persistentInference = null;
             }
         }
 
@@ -149,16 +149,16 @@ namespace MetaCollect
 
         public InferenceSession GetInferenceSession()
         {
-            if (_persistantInference != null)
+            if (_persistentInference != null)
             {
-                return _persistantInference;
+                return _persistentInference;
             }
             var sessionOptions = GetONNXSessionConfig();
             InferenceSession inferenceSession = new InferenceSession(Settings.GetInternalResource(GetModelName()), sessionOptions.session);
 
             if (_filterSettings.UsePersistenInferenceBgRemove)
             {
-                _persistantInference = inferenceSession;
+                _persistentInference = inferenceSession;
             }
             return inferenceSession;
         }

@@ -48,7 +48,7 @@ namespace MetaCollect
 
                 if (CheckIsExcluded(image, _filterSettings.GlobalExcludes))
                 {
-                    StopProcessingWitExclude(image, executionContext);
+                    StopProcessingWithExclude(image, executionContext);
                     return;
                 }
 
@@ -157,7 +157,7 @@ namespace MetaCollect
             var revertError = RevertChanges(image, executionContext);
             SetError(image, revertError ?? reason);
         }
-        private void StopProcessingWitExclude(ImageMeta image, FilterExecutionContext executionContext)
+        private void StopProcessingWithExclude(ImageMeta image, FilterExecutionContext executionContext)
         {
             var revertError = RevertChanges(image, executionContext);
             SetOtherStopCase(image);
@@ -263,14 +263,14 @@ namespace MetaCollect
             {
                 for (int i = 0; i <= executionContext.AllFiltersLength; i++)
                 {
-                    string singalTempFile = _fileOperations.GetTempFile(image.Name, i);
+                    string singleTempFile = _fileOperations.GetTempFile(image.Name, i);
                     try
                     {
-                        _fileOperations.DeleteFileIfExist(singalTempFile);
+                        _fileOperations.DeleteFileIfExist(singleTempFile);
                     }
                     catch (Exception ex)
                     {
-                        _appLoger.Error(ex, "Невдала спроба видалити тимчасовий файл " + singalTempFile);
+                        _appLoger.Error(ex, "Невдала спроба видалити тимчасовий файл " + singleTempFile);
                     }
                 }
             }

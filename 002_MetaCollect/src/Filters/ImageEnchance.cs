@@ -11,7 +11,7 @@ public class ImageEnchance : BaseFilter
     private readonly ImageHelper _imageHelper;
     private readonly IAppLogger _appLoger;
     private readonly FileOperations _fileOperations;
-    private InferenceSession? _persistantInference;
+    private InferenceSession? _persistentInference;
     private int _upscaleFactor
     {
         get
@@ -43,8 +43,8 @@ public class ImageEnchance : BaseFilter
 
     public void ReleaseInferenceSession()
     {
-        _persistantInference?.Dispose();
-        _persistantInference = null;
+        _persistentInference?.Dispose();
+        _persistentInference = null;
     }
 
     public override Task<FilterResult> BaseProcess(ImageMeta image, string? imageForProcessing, string imageForSaving, string? maskTempPath)
@@ -135,9 +135,9 @@ public class ImageEnchance : BaseFilter
 
     public InferenceSession GetInferenceSession(string modelName, SessionOptions sessionConfig)
     {
-        if (_persistantInference != null)
+        if (_persistentInference != null)
         {
-            return _persistantInference;
+            return _persistentInference;
         }
 
         byte[] modelBytes = File.ReadAllBytes(Settings.GetInternalResource(modelName));
@@ -145,7 +145,7 @@ public class ImageEnchance : BaseFilter
 
         if (_filterSettings.UsePersistenInferenceEnchance)
         {
-            _persistantInference = session;
+            _persistentInference = session;
         }
 
         return session;

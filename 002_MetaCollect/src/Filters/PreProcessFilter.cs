@@ -14,7 +14,7 @@ namespace MetaCollect
 {
     public class PreProcessFilter : BaseFilter
     {
-        private InferenceSession? _persistantInference = null;
+        private InferenceSession? _persistentInference = null;
         private readonly FilterSettings _filterSettings;
         private readonly ImageHelper _imageHelper;
         private readonly IAppLogger _appLoger;
@@ -160,9 +160,9 @@ namespace MetaCollect
 
         public InferenceSession GetInferenceSession()
         {
-            if (_persistantInference != null)
+            if (_persistentInference != null)
             {
-                return _persistantInference;
+                return _persistentInference;
             }
 
             var sessionOptions = GetONNXSessionConfig();
@@ -170,7 +170,7 @@ namespace MetaCollect
 
             if (_filterSettings.UsePersistenInferenceAutoColorCorrection)
             {
-                _persistantInference = session;
+                _persistentInference = session;
             }
 
             return session;
@@ -178,10 +178,10 @@ namespace MetaCollect
 
         public void ReleaseInferenceSession()
         {
-            if (_persistantInference != null)
+            if (_persistentInference != null)
             {
-                _persistantInference.Dispose();
-                _persistantInference = null;
+                _persistentInference.Dispose();
+                _persistentInference = null;
             }
         }
     }

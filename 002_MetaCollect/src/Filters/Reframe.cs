@@ -66,9 +66,9 @@ namespace MetaCollect
                             {
                                 using var bitmapWithShadow = _imageHelper.ImageMaskShadowTools.CreateConfiguredShadowCanvas(_filterSettings.BackgroundRemoval.ShadowType, _filterSettings.BackgroundRemoval.DropShadowSettings, _filterSettings.BackgroundRemoval.ShdadowColorSettings, mask, imageSkiaBitmap, fillSkColor);
 
-                                using var imageWithCutkMask = _imageHelper.ImageMaskShadowTools.CutAndMixByMask(imageSkiaBitmap, mask, bitmapWithShadow);
+                                using var imageWithCutMask = _imageHelper.ImageMaskShadowTools.CutAndMixByMask(imageSkiaBitmap, mask, bitmapWithShadow);
 
-                                SaveSkBitmapAsPNG(imageWithCutkMask, imageForSaving);
+                                SaveSkBitmapAsPNG(imageWithCutMask, imageForSaving);
 
                             } else
                             {
@@ -96,9 +96,9 @@ namespace MetaCollect
                         {
                             using var bitmapWithShadow = _imageHelper.ImageMaskShadowTools.CreateConfiguredShadowCanvas(_filterSettings.BackgroundRemoval.ShadowType, _filterSettings.BackgroundRemoval.DropShadowSettings, _filterSettings.BackgroundRemoval.ShdadowColorSettings, newMaskBitmap, newImageBitmap, fillSkColor);
 
-                            using var imageWithCutkMask = _imageHelper.ImageMaskShadowTools.CutAndMixByMask(newImageBitmap, newMaskBitmap, bitmapWithShadow);
+                            using var imageWithCutMask = _imageHelper.ImageMaskShadowTools.CutAndMixByMask(newImageBitmap, newMaskBitmap, bitmapWithShadow);
 
-                            SaveSkBitmapAsPNG(imageWithCutkMask, imageForSaving);
+                            SaveSkBitmapAsPNG(imageWithCutMask, imageForSaving);
 
                             return new FilterResult();
                         }  else
@@ -140,17 +140,17 @@ namespace MetaCollect
         {
             using var matImage = _imageHelper.EmguMat.SkBitmapToMat(image);
 
-            using var grayscalImage = new Mat();
+            using var grayscaleImage = new Mat();
 
-            CvInvoke.CvtColor(matImage, grayscalImage, ColorConversion.Bgr2Gray);
+            CvInvoke.CvtColor(matImage, grayscaleImage, ColorConversion.Bgr2Gray);
 
             using var gradX = new Mat();
             using var gradY = new Mat();
 
 
             // Вичилення граней - Кромок.
-            CvInvoke.Sobel(grayscalImage, gradX, DepthType.Cv32F, 1, 0, 3, 1.0, 0.0, BorderType.Reflect101);
-            CvInvoke.Sobel(grayscalImage, gradY, DepthType.Cv32F, 0, 1, 3, 1.0, 0.0, BorderType.Reflect101);
+            CvInvoke.Sobel(grayscaleImage, gradX, DepthType.Cv32F, 1, 0, 3, 1.0, 0.0, BorderType.Reflect101);
+            CvInvoke.Sobel(grayscaleImage, gradY, DepthType.Cv32F, 0, 1, 3, 1.0, 0.0, BorderType.Reflect101);
 
             using var gradXSquared = new Mat();
             using var gradYSquared = new Mat();

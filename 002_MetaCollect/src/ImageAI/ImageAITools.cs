@@ -116,19 +116,19 @@ public class ImageAITools
 
     public unsafe SKBitmap CreateBinaryMaskFromTensor(DisposableNamedOnnxValue result, SKSizeI originSize, BackNormalizeType normalizeType)
     {
-        var outpuTensor = result.AsTensor<float>();
+        var outputTensor = result.AsTensor<float>();
 
         // Перевіряємо, чи все відповідає вихідним даним
-        if (outpuTensor.Dimensions[1] != 1)
+        if (outputTensor.Dimensions[1] != 1)
             throw new ArgumentException("Очікувався тензор з одним каналом");
-        if (outpuTensor.Dimensions.Length != 4)
+        if (outputTensor.Dimensions.Length != 4)
             throw new ArgumentException("Некоректний розмір вихідного тензора. Очікуваний результат [1, 1, h, w]");
 
         if (result.Value is not DenseTensor<float> denseTensor)
             throw new ArgumentException("Очікувався тензор типу DenseTensor<float>");
 
-        int height = outpuTensor.Dimensions[2];
-        int width = outpuTensor.Dimensions[3];
+        int height = outputTensor.Dimensions[2];
+        int width = outputTensor.Dimensions[3];
 
         SKBitmap image = new(new SKImageInfo(width, height, SKColorType.Rgba8888));
 
@@ -166,18 +166,18 @@ public class ImageAITools
 
     public unsafe SKBitmap CreateBitmapFromTensor(DisposableNamedOnnxValue result)
     {
-        var outpuTensor = result.AsTensor<float>();
+        var outputTensor = result.AsTensor<float>();
 
-        if (outpuTensor.Dimensions.Length != 4)
+        if (outputTensor.Dimensions.Length != 4)
             throw new ArgumentException("Некоректний розмір вихідного тензора. Очікуваний результат [1, 3, h, w]");
-        if (outpuTensor.Dimensions[1] != 3)
+        if (outputTensor.Dimensions[1] != 3)
             throw new ArgumentException("Очікувався тензор з каналами зображення [R,G,B]");
 
         if (result.Value is not DenseTensor<float> denseTensor)
             throw new ArgumentException("Очікувався тензор типу DenseTensor<float>");
 
-        int height = outpuTensor.Dimensions[2];
-        int width = outpuTensor.Dimensions[3];
+        int height = outputTensor.Dimensions[2];
+        int width = outputTensor.Dimensions[3];
 
         SKBitmap image = new SKBitmap(width, height, false);
 

@@ -67,9 +67,9 @@ public class ImageCompositingTools
         var widthScale = (float)desiredSize.Width / sourceSize.Width;
         var heightScale = (float)desiredSize.Height / sourceSize.Height;
 
-        var resulScale = Math.Max(widthScale, heightScale);
-        int newWidth = (int)(sourceSize.Width * resulScale);
-        int newHeight = (int)(sourceSize.Height * resulScale);
+        var resultScale = Math.Max(widthScale, heightScale);
+        int newWidth = (int)(sourceSize.Width * resultScale);
+        int newHeight = (int)(sourceSize.Height * resultScale);
 
         return new SKSizeI(newWidth, newHeight);
     }
@@ -135,7 +135,7 @@ public class ImageCompositingTools
         return image.Width / (double)image.Height;
     }
 
-    public BatchedImage SplitImageToBatches(SKBitmap originalImage, int maxBatch, int[] batches, int minimumBatch, SKSizeI minUpsacelSize)
+    public BatchedImage SplitImageToBatches(SKBitmap originalImage, int maxBatch, int[] batches, int minimumBatch, SKSizeI minUpscaleSize)
     {
         SKBitmap copiedBitmap = new SKBitmap(originalImage.Width, originalImage.Height, false);
         originalImage.CopyTo(copiedBitmap);
@@ -143,7 +143,7 @@ public class ImageCompositingTools
         if (originalImage.Width <= minimumBatch || originalImage.Height <= minimumBatch)
         {
             var newSize = GetDesiredSizeMax(
-                new SKSizeI(originalImage.Width, originalImage.Height), minUpsacelSize);
+                new SKSizeI(originalImage.Width, originalImage.Height), minUpscaleSize);
             copiedBitmap = originalImage.Resize(newSize, SKFilterQuality.High);
         }
 
@@ -292,9 +292,9 @@ public class ImageCompositingTools
                     int sourceX = x * batchedImage.SelectedBatch;
                     int sourceY = y * batchedImage.SelectedBatch;
                     int index = y * numBatchesX + x;
-                    var currentBath = allBatches[index] ?? throw new ArgumentException("Нема частини зображення для обробки");
+                    var currentBatch = allBatches[index] ?? throw new ArgumentException("Нема частини зображення для обробки");
 
-                    using (var batch = _imageLoadersSavers.GetImage(currentBath))
+                    using (var batch = _imageLoadersSavers.GetImage(currentBatch))
                     {
                         if (batch is null)
                             throw new ArgumentException("Нема частини зображення для обробки");

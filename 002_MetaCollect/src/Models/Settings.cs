@@ -367,7 +367,7 @@ namespace MetaCollect
         public static string CurrentSettingsFolder { get; } = System.IO.Path.Combine(Environment.CurrentDirectory, "Current");
 
         [JsonIgnore]
-        public static string LastPhotoSate { get; } = System.IO.Path.Combine(CurrentSettingsFolder, "photos.json");
+        public static string LastPhotoState { get; } = System.IO.Path.Combine(CurrentSettingsFolder, "photos.json");
         [JsonIgnore]
         public static string CurrentSettings { get; } = System.IO.Path.Combine(CurrentSettingsFolder, "settings.json");
         [JsonIgnore]

@@ -58,7 +58,7 @@ namespace TorneRex
         public string CriticalLoadProblemMessage
         {
             get { return string.Format(Properties.Resources.CriticalLoadErrorMessage, _settings.BackupFolder, 
-                    Settings.LastPhotoSate, _settings.ImagesFolder, Settings.CurrentSettings); }
+                    Settings.LastPhotoState, _settings.ImagesFolder, Settings.CurrentSettings); }
         }
 
         public string CriticalSaveMessage
@@ -68,7 +68,7 @@ namespace TorneRex
 
         public string EmptyPrevListMessage
         {
-            get { return string.Format(Properties.Resources.PrevLoadEmptyList, Settings.LastPhotoSate, _settings.BackupFolder);  }
+            get { return string.Format(Properties.Resources.PrevLoadEmptyList, Settings.LastPhotoState, _settings.BackupFolder);  }
         }
 
         public string EmptyCurrentListMessage
