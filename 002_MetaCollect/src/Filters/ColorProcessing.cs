@@ -1,9 +1,5 @@
 using ImageMagick;
-using ImageMagick.ImageOptimizers;
-using System.Collections.Concurrent;
 using System.Globalization;
-using System.Reflection.Metadata;
-using System.Runtime.Versioning;
 
 namespace MetaCollect
 {
