@@ -15,13 +15,12 @@ namespace TorneRex
         private int _currentLoadId;
 
         private readonly FrontendImageLoader _frontendImageLoader;
-        private readonly SidePreviewsStore _imagePrevieStore;
+        private readonly SidePreviewsStore _imagePreviewStore;
 
-        // Ctor
-        public ImageViewerViewModel(FrontendImageLoader imageLoader, SidePreviewsStore imagePrevieStore)
+        public ImageViewerViewModel(FrontendImageLoader imageLoader, SidePreviewsStore imagePreviewStore)
         {
             _frontendImageLoader = imageLoader;
-            _imagePrevieStore = imagePrevieStore;
+            _imagePreviewStore = imagePreviewStore;
         }
 
         public void ForceReloadPreview()
@@ -30,7 +29,7 @@ namespace TorneRex
             BitmapSource preview = null;
             if (!string.IsNullOrEmpty(imagePath))
             {
-                preview = _imagePrevieStore.GetPreview(imagePath);
+                preview = _imagePreviewStore.GetPreview(imagePath);
             }
 
             if (preview != null)
@@ -95,7 +94,7 @@ namespace TorneRex
                 return;
             }
 
-            var cachedPreview = _imagePrevieStore.GetPreview(imagePath);
+            var cachedPreview = _imagePreviewStore.GetPreview(imagePath);
             if (cachedPreview != null)
             {
                 ImageSource = cachedPreview;

@@ -1,4 +1,3 @@
-using TorneRex;
 using MetaCollect;
 using System.Windows.Controls;
 using Microsoft.Extensions.DependencyInjection;

@@ -16,7 +16,7 @@ namespace TorneRex
         private readonly ImageProcessor _imageProcessor;
         private readonly Settings _settings;
 
-        private bool IsStateLoaded = false;
+        private bool _isStateLoaded = false;
 
         private string? _lastSelectedPath;
         private ObservableCollection<ImageMeta> _images = new();
@@ -103,7 +103,7 @@ namespace TorneRex
             {
                 return;
             }
-            if (IsStateLoaded && !forceLoad)
+            if (_isStateLoaded && !forceLoad)
             {
                 return;
             }
@@ -124,13 +124,13 @@ namespace TorneRex
             Images = new ObservableCollection<ImageMeta>(_imagesStore.PreviousImages);
 
             _appEventsMediator.IsImageListLoading = false;
-            IsStateLoaded = true;
+            _isStateLoaded = true;
         }
         private void OnAnyImageStoreError()
         {
             if (_imagesStore.IsAnyLoadError)
             {
-                IsStateLoaded = false;
+                _isStateLoaded = false;
                 _appEventsMediator.IsImageListLoading = false;
             }
         }

@@ -22,7 +22,7 @@ namespace TorneRex
             _eventsMediator.OnImageListLoadingChanged += OnImageListLoadingChanged;
         }
 
-        public bool IsStateLoaded => _eventsMediator.IsImageListLoading;
+        public bool IsStateLoading => _eventsMediator.IsImageListLoading;
         public LoadingViewModel LoadingViewModel => _loadingViewModel;
 
         private void OnMetaPercentChanged(int percent)
@@ -50,7 +50,7 @@ namespace TorneRex
 
         private void OnImageListLoadingChanged()
         {
-            OnPropertyChanged(nameof(IsStateLoaded));
+            OnPropertyChanged(nameof(IsStateLoading));
         }
 
         protected override void Dispose(bool disposing)

@@ -122,19 +122,19 @@ namespace TorneRex
             OnPropertyChanged(nameof(IsItemsExist));
         }
 
-        bool isUpdateSheduledtoRun;
+        bool isUpdateScheduledToRun;
 
         private async void OnUpdated(ExcludeSize updatedSize) {
-            if (isUpdateSheduledtoRun)
+            if (isUpdateScheduledToRun)
                 return;
-            isUpdateSheduledtoRun = true;
+            isUpdateScheduledToRun = true;
             await Task.Delay(400);
 
             var comparsionValue = updatedSize.GetComparsionValue();
             var vmToUpdate = SizeItemsViewModels.FirstOrDefault(v => v.Size.GetComparsionValue() == comparsionValue);
             if (vmToUpdate == null)
             {
-                isUpdateSheduledtoRun = false;
+                isUpdateScheduledToRun = false;
                 return;
             }
             var index = SizeItemsViewModels.IndexOf(vmToUpdate);
@@ -151,7 +151,7 @@ namespace TorneRex
             
 
             OnPropertyChanged(nameof(IsItemsExist));
-            isUpdateSheduledtoRun = false;
+            isUpdateScheduledToRun = false;
         }
 
         /// <summary>
