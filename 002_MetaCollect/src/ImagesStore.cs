@@ -186,6 +186,7 @@ namespace MetaCollect
                 var loadedPhotos = JsonConvert.DeserializeObject<ObservableCollection<ImageMeta>>(jsonString);
                 if (loadedPhotos != null)
                 {
+                    CriticalStateLoadError = false;
                     var backupPhotos = new ObservableCollection<ImageMeta>(loadedPhotos.Where(i => File.Exists(_fileOperations.GetBackupFile(i.FullPath))));
                     var backupDict = backupPhotos.ToDictionary(item => item.Name, item => item);
                     return (backupPhotos, backupDict);
@@ -395,6 +396,7 @@ namespace MetaCollect
             if (saveResult)
             {
                 _appLogger.Warning("Увага, стан вдалося відновити, буде виконано спробу зберегти стан заново.");
+                CriticalStateLoadError = false;
                 CriticalStateSaveError = false;
                 OnCriticalStateActions?.Invoke();
             }

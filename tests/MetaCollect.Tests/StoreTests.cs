@@ -99,12 +99,35 @@ public class StoreTests
         Assert.False(await library.Store.UnsafeStateRestore());
         File.Delete(library.ImagePath("new.jpg"));
         Assert.True(await library.Store.UnsafeStateRestore());
+        Assert.False(library.Store.IsAnyLoadError);
 
         Assert.Null(library.Photo("same.jpg").LastProcessed);
         Assert.NotNull(library.Photo("processed.jpg").LastProcessed);
         Assert.Equal(library.Photo("processed.jpg").Meta.ProcessedImageHash,
             await library.ImageHelper.ImageLoadersSavers.GetImageHashAsync(library.ImagePath("processed.jpg")));
         Assert.Equal(2, JsonConvert.DeserializeObject<List<ImageMeta>>(File.ReadAllText(Settings.LastPhotoState))!.Count);
+    }
+
+    [Fact]
+    public async Task AForcedReloadOfAReadableStateUsesItAndKeepsTheBackup()
+    {
+        using var library = new Library();
+        Draw.Photo(library.ImagePath("a.jpg"));
+        await library.LoadAndSyncAsync();
+        library.FilterSettings.Sharp.Enabled = true;
+        await library.Processor.ProcessImagesAsync();
+        string state = File.ReadAllText(Settings.LastPhotoState);
+        File.WriteAllText(Settings.LastPhotoState, "{ not json");
+        library.Restart();
+        await library.Store.LoadCurrentAndPreviousPhotosAsync();
+
+        File.WriteAllText(Settings.LastPhotoState, state);
+        await library.Store.LoadCurrentAndPreviousPhotosAsync(true);
+        await library.Store.SyncChangesAsync(true);
+
+        Assert.False(library.Store.IsAnyLoadError);
+        Assert.True(library.Photo("a.jpg").IsProcessed);
+        Assert.NotEqual(File.ReadAllBytes(library.ImagePath("a.jpg")), File.ReadAllBytes(library.BackupPath("a.jpg")));
     }
 
     [Fact]
