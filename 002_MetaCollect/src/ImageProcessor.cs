@@ -157,6 +157,8 @@ public class ImageProcessor
 
     private void InitProcessStates()
     {
+        // a cancel that came after the last check of the previous run is not carried over
+        _cancelationToken = new CancellationTokenSource();
         IsProcessCanBeCanceled = false;
         IsCancelRequested = false;
         IsProcessing = true;

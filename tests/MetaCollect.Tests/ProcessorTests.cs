@@ -340,6 +340,24 @@ public class ProcessorTests
         }
     }
 
+    [Fact]
+    public async Task ACancelAfterTheLastPhotoDoesNotStopTheNextRun()
+    {
+        using var library = await LibraryWithPhotosAsync(l => Draw.Photo(l.ImagePath("a.jpg")));
+        library.FilterSettings.Sharp.Enabled = true;
+        void CancelOnce(string _)
+        {
+            library.Processor.OnImageProcessed -= CancelOnce;
+            library.Processor.CancelProcess();
+        }
+        library.Processor.OnImageProcessed += CancelOnce;
+        await library.Processor.ProcessImagesAsync();
+
+        await ReprocessAllAsync(library);
+
+        Assert.True(library.Photo("a.jpg").IsProcessed);
+    }
+
     [Theory]
     [InlineData(ExludeSizeComparsionType.Equal, 200, 100, true)]
     [InlineData(ExludeSizeComparsionType.Equal, 200, 101, false)]
