@@ -208,6 +208,7 @@ public class ImageProcessor
                     if (processedCopyExists != null)
                     {
                         UpdateCopy(processedCopyExists, image);
+                        OnImageProcessedPercentChanged?.Invoke(_fileOperations.CreatePercent(ref processed, allImages));
                         continue;
                     }
                 }

@@ -300,6 +300,8 @@ public class ProcessorTests
         library.FilterSettings.Sharp.Enabled = true;
         var processed = new List<string>();
         library.Processor.OnImageProcessed += path => processed.Add(Path.GetFileName(path));
+        var percents = new List<int>();
+        library.Processor.OnImageProcessedPercentChanged += percents.Add;
 
         await library.Processor.ProcessImagesAsync();
 
@@ -308,6 +310,7 @@ public class ProcessorTests
         Assert.NotEqual(File.ReadAllBytes(library.BackupPath("a.png")), File.ReadAllBytes(library.ImagePath("a.png")));
         Assert.Equal(library.Photo("a.png").Meta.ProcessedImageHash, library.Photo("copy.png").Meta.ProcessedImageHash);
         Assert.Equal(2, processed.Count);
+        Assert.Equal([0, 50], percents);
 
         library.FilterSettings.Sharp.SharpLevel = 1;
         await library.Processor.ProcessSingleImageAsync(library.Photo("copy.png"));
