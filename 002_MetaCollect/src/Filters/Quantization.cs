@@ -34,7 +34,7 @@ namespace MetaCollect
                         if (originalImage == null || originalImage.IsEmpty)
                             return new FilterResult { ErrorReason = ErrorReasons.TempLoadError };
 
-                        CvInvoke.CvtColor(originalImage, originalImage, ColorConversion.Rgb2Lab);
+                        CvInvoke.CvtColor(originalImage, originalImage, ColorConversion.Bgr2Lab);
 
                         using var quantImage = QuantizeImage(originalImage);
 
@@ -48,7 +48,7 @@ namespace MetaCollect
                         {
                             using (Mat quantImageSave = new Mat())
                             {
-                                CvInvoke.CvtColor(quantImage, quantImageSave, ColorConversion.Lab2Rgb);
+                                CvInvoke.CvtColor(quantImage, quantImageSave, ColorConversion.Lab2Bgr);
 
                                 quantImageSave.ConvertTo(quantImageSave, DepthType.Cv8U);
                                 quantImageSave.Save(imageForSaving);
@@ -156,7 +156,7 @@ namespace MetaCollect
         {
             Mat imageF = new Mat();
 
-            CvInvoke.CvtColor(image, image, ColorConversion.Lab2Bgr);
+            CvInvoke.CvtColor(image, image, ColorConversion.Lab2Rgb);
 
             image.ConvertTo(imageF, DepthType.Cv8U);
 
