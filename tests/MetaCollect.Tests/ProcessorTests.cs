@@ -143,11 +143,12 @@ public class ProcessorTests
     }
 
     [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public async Task QuantizationKeepsTheImageInAPalette(bool smooth)
+    [InlineData(false, 300, 200)]
+    [InlineData(true, 300, 200)]
+    [InlineData(false, 12, 12)] // fewer pixels than palette colours
+    public async Task QuantizationKeepsTheImageInAPalette(bool smooth, int width, int height)
     {
-        using var library = await LibraryWithPhotosAsync(l => Draw.Noise(l.ImagePath("a.png"), 300, 200));
+        using var library = await LibraryWithPhotosAsync(l => Draw.Noise(l.ImagePath("a.png"), width, height));
         library.FilterSettings.UsePNGQuant = false;
         library.FilterSettings.Quantize.Enabled = true;
         library.FilterSettings.Quantize.SmoothEnabled = smooth;

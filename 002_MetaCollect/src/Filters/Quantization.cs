@@ -81,16 +81,18 @@ namespace MetaCollect
                 using (var resizedReshapedImage = resizedImage.Reshape(1, resizedImage.Width * resizedImage.Height))
                 {
                     resizedReshapedImage.ConvertTo(resizedReshapedImage, DepthType.Cv32F);
+                    // a small image has fewer pixels than palette colours to cluster
+                    int colors = Math.Min(Colors, resizedImage.Width * resizedImage.Height);
 
                     using (var labels = new Mat())
                     {
                         using (var centers = new Mat())
                         {
-                            CvInvoke.Kmeans(resizedReshapedImage, Colors, labels, new MCvTermCriteria(100, 0.2), 3, KMeansInitType.PPCenters, centers);
+                            CvInvoke.Kmeans(resizedReshapedImage, colors, labels, new MCvTermCriteria(100, 0.2), 3, KMeansInitType.PPCenters, centers);
 
-                            double[][] matCenters = new double[Colors][];
+                            double[][] matCenters = new double[colors][];
 
-                            for (int j = 0; j < Colors; j++)
+                            for (int j = 0; j < colors; j++)
                                 matCenters[j] = new double[] { centers.GetValue(j, 0), centers.GetValue(j, 1), centers.GetValue(j, 2) };
 
                             var tree = KDTree.FromData(matCenters, new Euclidean(), false);
