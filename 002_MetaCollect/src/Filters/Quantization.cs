@@ -97,7 +97,7 @@ namespace MetaCollect
 
                             var tree = KDTree.FromData(matCenters, new Euclidean(), false);
 
-                            var quantImageF = originalImage.ToImage<Lab, float>();
+                            using var quantImageF = originalImage.ToImage<Lab, float>();
 
                             int channels = quantImageF.NumberOfChannels;
                             int step = quantImageF.MIplImage.WidthStep;
