@@ -83,7 +83,7 @@ namespace MetaCollect
                 if (!(oldItem.IsProcessed && useProcessedHashForCompare))
                     oldHash = await _imageHelper.ImageLoadersSavers.GetImageHashAsync(_fileOperations.GetBackupFile(oldItem.FullPath));
                 // Update the metadata if applicable.
-                if (oldItem.Meta != null)
+                if (oldItem.Meta != null && oldHash != null)
                     oldItem.Meta.OriginalImageHash = oldHash;
                 // Set an error reason if the hash could not be computed.
                 if (oldHash == null)
