@@ -74,8 +74,8 @@ public class ImageAITools
                 }
             }
 
-            // нормуємо по максимуму?
-            if (normalizeByMax)
+            // нормуємо по максимуму? (зовсім чорне зображення ділити нема на що)
+            if (normalizeByMax && maxBgra > 0)
             {
                 for (int i = 0; i < totalPixels * 3; i++)
                 {
