@@ -130,7 +130,7 @@ public class ImageAITools
         int height = outputTensor.Dimensions[2];
         int width = outputTensor.Dimensions[3];
 
-        SKBitmap image = new(new SKImageInfo(width, height, SKColorType.Rgba8888));
+        using SKBitmap image = new(new SKImageInfo(width, height, SKColorType.Rgba8888));
 
         var buffer = denseTensor.Buffer;
         var bufferSpan = buffer.Span;
