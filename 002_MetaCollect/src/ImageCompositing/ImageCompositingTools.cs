@@ -144,6 +144,7 @@ public class ImageCompositingTools
         {
             var newSize = GetDesiredSizeMax(
                 new SKSizeI(originalImage.Width, originalImage.Height), minUpscaleSize);
+            copiedBitmap.Dispose();
             copiedBitmap = originalImage.Resize(newSize, SKFilterQuality.High);
         }
 
@@ -189,6 +190,7 @@ public class ImageCompositingTools
                 }
             }
         }
+        copiedBitmap.Dispose();
 
         batchedImage.Image = combinedbitmap;
         return batchedImage;
