@@ -97,6 +97,7 @@ namespace MetaCollect
                 CvInvoke.MeanStdDev(imageChannels[i], ref meanImageScalar, ref stdImageScalar);
                 CvInvoke.MeanStdDev(correctedChannels[i], ref meanCorrectedScalar, ref stdCorrectedScalar);
 
+                using var channel = imageChannels[i];
                 imageChannels[i] = NormalizeChannel(imageChannels[i], meanImageScalar, stdImageScalar, meanCorrectedScalar, stdCorrectedScalar);
                 correctedChannels[i].Dispose();
             }
@@ -141,7 +142,7 @@ namespace MetaCollect
                 NamedOnnxValue.CreateFromTensor("input.1",
                     new DenseTensor<float>(_imageHelper.ImageAiTools.NormalizeForDeepLPF(imageData, imageSize), new[] { 1, 3, imageSize.Height, imageSize.Width }))
             };
-            var results = session.Run(input);
+            using var results = session.Run(input);
 
             if (!_filterSettings.UsePersistenInferenceAutoColorCorrection)
             {
