@@ -99,6 +99,7 @@ namespace MetaCollect
                             using var imageWithCutMask = _imageHelper.ImageMaskShadowTools.CutAndMixByMask(newImageBitmap, newMaskBitmap, bitmapWithShadow);
 
                             SaveSkBitmapAsPNG(imageWithCutMask, imageForSaving);
+                            newMaskBitmap.Dispose();
 
                             return new FilterResult();
                         }  else
