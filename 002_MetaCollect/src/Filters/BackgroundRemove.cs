@@ -47,9 +47,11 @@ namespace MetaCollect
         {
             return Task.Run(() =>
             {
+                InferenceSession? inferenceSession = null;
+                SKBitmap? substrate = null;
                 try
                 {
-                    var inferenceSession = GetInferenceSession();
+                    inferenceSession = GetInferenceSession();
                     using var output = EvaluateModel(imageForProcessing, inferenceSession);
                     var firstOutput = output?.FirstOrDefault();
 
@@ -82,7 +84,7 @@ namespace MetaCollect
                             _filterSettings.BackgroundRemoval.FillColor.Green,
                             _filterSettings.BackgroundRemoval.FillColor.Blue);
 
-                    var substrate = _imageHelper.ImageMaskShadowTools.CreateColorCanvas(new SKSizeI(sourceImage.Width, sourceImage.Height), fillColor);
+                    substrate = _imageHelper.ImageMaskShadowTools.CreateColorCanvas(new SKSizeI(sourceImage.Width, sourceImage.Height), fillColor);
                     string imageForSavingTemp = GetMaskTempName(imageForSaving);
 
                     if (_filterSettings.BackgroundRemoval.Place == CutoutPostProcess.AsIs)
@@ -91,6 +93,7 @@ namespace MetaCollect
 
                         if (isShadow && !_filterSettings.Reframe.Enabled)
                         {
+                            substrate.Dispose();
                             substrate = _imageHelper.ImageMaskShadowTools.CreateConfiguredShadowCanvas(_filterSettings.BackgroundRemoval.ShadowType,
                                 _filterSettings.BackgroundRemoval.DropShadowSettings,
                                 _filterSettings.BackgroundRemoval.ShdadowColorSettings,
@@ -108,12 +111,14 @@ namespace MetaCollect
                         using var centeredMask = _imageHelper.ImageCompositing.PlaceInNewCenter(binaryMask, padding.rect, newSize, new SKColor(0, 0, 0));
                         using var centeredImage = _imageHelper.ImageCompositing.PlaceInNewCenter(sourceImage, padding.rect, newSize, new SKColor(0, 0, 0));
 
+                        substrate.Dispose();
                         substrate = _imageHelper.ImageMaskShadowTools.CreateColorCanvas(new SKSizeI(centeredImage.Width, centeredImage.Height), fillColor);
 
                         SaveSkBitmapAsPNG(centeredMask, imageForSavingTemp);
 
                         if (isShadow && !_filterSettings.Reframe.Enabled)
                         {
+                            substrate.Dispose();
                             substrate = _imageHelper.ImageMaskShadowTools.CreateConfiguredShadowCanvas(_filterSettings.BackgroundRemoval.ShadowType,
                                 _filterSettings.BackgroundRemoval.DropShadowSettings,
                                 _filterSettings.BackgroundRemoval.ShdadowColorSettings,
@@ -135,14 +140,20 @@ namespace MetaCollect
                         _fileOperations.DeleteFileIfExist(imageForSavingTemp);
                     }
 
-                    substrate.Dispose();
-
                     return new FilterResult();
                 }
                 catch (Exception ex)
                 {
                     _appLoger.Error(ex, image, ErrorReasons.BgCriticalError);
                     return new FilterResult() { ErrorReason = ErrorReasons.BgCriticalError };
+                }
+                finally
+                {
+                    substrate?.Dispose();
+                    if (!_filterSettings.UsePersistenInferenceBgRemove)
+                    {
+                        inferenceSession?.Dispose();
+                    }
                 }
             });
         }
