@@ -18,9 +18,11 @@ namespace MetaCollect
         {
             return Task.Run(() =>
             {
+                IMagickImage<byte>? processingImage = null;
+                MagickImage? imageObjectMask = null;
                 try
                 {
-                    IMagickImage<byte> processingImage = new MagickImage(imageForProcessing);
+                    processingImage = new MagickImage(imageForProcessing);
 
                     if (processingImage == null)
                         return new FilterResult { ErrorReason = ErrorReasons.TempLoadError };
@@ -30,7 +32,7 @@ namespace MetaCollect
                         processingImage.BackgroundColor = new MagickColor("white");
                         processingImage.Alpha(AlphaOption.Remove);
                     }
-                    MagickImage imageObjectMask = TryGetImageObjectMask(maskTempPath);
+                    imageObjectMask = TryGetImageObjectMask(maskTempPath);
 
                     ColorCorrectionSettings colorCorrection = _filterSettings.ColorCorrection;
 
@@ -57,9 +59,6 @@ namespace MetaCollect
 
                     processingImage.Write(imageForSaving);
 
-                    processingImage.Dispose();
-                    imageObjectMask?.Dispose();
-
                     return new FilterResult();
                 }
                 catch (Exception ex)
@@ -67,6 +66,11 @@ namespace MetaCollect
                     _appLoger.Error(ex, image, ErrorReasons.AutoColorCriticalError);
 
                     return new FilterResult { ErrorReason = ErrorReasons.AutoColorCriticalError };
+                }
+                finally
+                {
+                    processingImage?.Dispose();
+                    imageObjectMask?.Dispose();
                 }
             });
         }
