@@ -320,6 +320,9 @@ namespace MetaCollect
             catch (Exception ex)
             {
                 _appLoger.Error(ex, ErrorReasons.TempLoadError);
+                // without its mask the correction would change the background too
+                mask?.Dispose();
+                throw;
             }
 
             return mask;
