@@ -51,16 +51,18 @@ public class ImageEnchance : BaseFilter
     {
         return Task.Run(() =>
         {
+            SKBitmap? inputData = null;
+            InferenceSession? session = null;
             try
             {
                 string modelName = GetModelInfo();
 
-                SKBitmap? inputData = _imageHelper.ImageLoadersSavers.GetImage(imageForProcessing);
+                inputData = _imageHelper.ImageLoadersSavers.GetImage(imageForProcessing);
                 if (inputData == null) return new FilterResult() { ErrorReason = ErrorReasons.TempLoadError };
 
                 var (sessionConfig, gpuComputation) = GetONNXSessionConfig();
 
-                InferenceSession session = GetInferenceSession(modelName, sessionConfig);
+                session = GetInferenceSession(modelName, sessionConfig);
 
                 int currentBatchSize = EstimateBatchSize(_modelSize, inputData, gpuComputation);
                 if (currentBatchSize == 0) { return new FilterResult() { ErrorReason = ErrorReasons.EnchanceMemoryError }; }
@@ -73,6 +75,7 @@ public class ImageEnchance : BaseFilter
                     if (horizontalSegments + verticalSegments > _maxBatches)
                     {
                         _imageHelper.ImageSizeLimit.LimitImageSize(imageForProcessing, currentBatchSize, currentBatchSize, _filterSettings.ResizeInterpolation, _filterSettings.LimitResizeMode);
+                        inputData.Dispose();
                         inputData = _imageHelper.ImageLoadersSavers.GetImage(imageForProcessing);
 
                         if (inputData == null)
@@ -129,6 +132,14 @@ public class ImageEnchance : BaseFilter
                 _appLoger.Error(modelName);
                 _appLoger.Error(ex, image, ErrorReasons.EnchanceCriticalError);
                 return new FilterResult() { ErrorReason = ErrorReasons.EnchanceCriticalError };
+            }
+            finally
+            {
+                inputData?.Dispose();
+                if (!_filterSettings.UsePersistenInferenceEnchance)
+                {
+                    session?.Dispose();
+                }
             }
         });
     }
