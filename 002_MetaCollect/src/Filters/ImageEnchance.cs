@@ -110,12 +110,12 @@ public class ImageEnchance : BaseFilter
                     batchedImage.Image?.Dispose();
                     batchedImage.Image = null;
 
-                    if (outImageData == null) { return new FilterResult() { ErrorReason = ErrorReasons.EnchanceUpscaleError }; }
-
                     foreach (var batchName in batchNames)
                     {
                         _fileOperations.DeleteFileIfExist(batchName);
                     }
+
+                    if (outImageData == null) { return new FilterResult() { ErrorReason = ErrorReasons.EnchanceUpscaleError }; }
 
                     SaveSkBitmapAsPNG(outImageData, imageForSaving);
 
