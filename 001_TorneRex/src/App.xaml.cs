@@ -158,7 +158,8 @@ namespace TorneRex
         {
             if (ex == null) return;
 
-            var logger = Container.GetRequiredService<IAppLogger>();
+            // the container is not there yet when building it failed
+            var logger = Container?.GetRequiredService<IAppLogger>() ?? new AppLogger();
             string message = "Не оброблена помилка в додатку";
 
             logger.Error(ex, message);
