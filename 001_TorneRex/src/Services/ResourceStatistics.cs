@@ -63,7 +63,8 @@ namespace TorneRex
         private string GetCpuUsage()
         {
             // 1. Get current state of the process timer (process only, meaning that it stops when PC is sleeping)
-            var currentTotalProcessorTime = Process.GetCurrentProcess().TotalProcessorTime;
+            using var currentProcess = Process.GetCurrentProcess();
+            var currentTotalProcessorTime = currentProcess.TotalProcessorTime;
             var currentMonitorTime = DateTime.Now;
 
             // 2. Find the time difference between readings
