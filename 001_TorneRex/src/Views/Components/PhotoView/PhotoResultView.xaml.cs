@@ -16,7 +16,8 @@ namespace TorneRex
 			originalImage.ImageTransformed += processedImage.UpdateCurrentViewByMatrix;
 			processedImage.ImageTransformed += originalImage.UpdateCurrentViewByMatrix;
 
-			_mediator.OnViewSyncChanged += ContinueFromLastPositions;
+			Loaded += (s, e) => _mediator.OnViewSyncChanged += ContinueFromLastPositions;
+			Unloaded += (s, e) => _mediator.OnViewSyncChanged -= ContinueFromLastPositions;
 		}
 
 		private void ContinueFromLastPositions(bool isSynced)
