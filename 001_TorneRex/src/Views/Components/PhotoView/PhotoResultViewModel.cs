@@ -22,6 +22,8 @@ namespace TorneRex
 		private const double DebounceTime = 1000;
 		private ImageMetaViewModel _processedImageMetaViewModel;
 		private ImageMetaViewModel _originalImageMetaViewModel;
+		private readonly object _metaLock = new();
+		private int _metaLoadId;
 
 		public PhotoResultViewModel(
 			ImageViewerViewModel originalImageViewerViewModel,
@@ -178,6 +180,7 @@ namespace TorneRex
 
 		private System.Threading.Tasks.Task LoadOriginalAndProcessedImageMeta(ImageMeta? meta)
 		{
+			var loadId = System.Threading.Interlocked.Increment(ref _metaLoadId);
 			return System.Threading.Tasks.Task.Run(async () => {
 
 				ImageMeta? originalMetaToUse = null;
@@ -202,22 +205,31 @@ namespace TorneRex
 				}
 
 
-				if (originalMetaToUse is not null)
+				lock (_metaLock)
 				{
-					OriginalImageMetaViewModel = new ImageMetaViewModel(originalMetaToUse, _photoListService, processedMeta) { ShowOriginal = true };
-				}
-				else
-				{
-					OriginalImageMetaViewModel = null;
-				}
+					// a newer selection's load has started: its meta is the one to show
+					if (loadId != _metaLoadId)
+					{
+						return;
+					}
 
-				if (processedMeta is not null)
-				{
-					ProcessedImageMetaViewModel = new ImageMetaViewModel(processedMeta, _photoListService, null) { ShowOriginal = false };
-				}
-				else
-				{
-					ProcessedImageMetaViewModel = null;
+					if (originalMetaToUse is not null)
+					{
+						OriginalImageMetaViewModel = new ImageMetaViewModel(originalMetaToUse, _photoListService, processedMeta) { ShowOriginal = true };
+					}
+					else
+					{
+						OriginalImageMetaViewModel = null;
+					}
+
+					if (processedMeta is not null)
+					{
+						ProcessedImageMetaViewModel = new ImageMetaViewModel(processedMeta, _photoListService, null) { ShowOriginal = false };
+					}
+					else
+					{
+						ProcessedImageMetaViewModel = null;
+					}
 				}
 			});
 		}
