@@ -270,6 +270,8 @@ namespace TorneRex
 
 				_originalImageViewerViewModel.Dispose();
 				_processedImageViewerViewModel.Dispose();
+				_originalImageMetaViewModel?.Dispose();
+				_processedImageMetaViewModel?.Dispose();
 
 				CleanupDebounceTimer();
 			}
